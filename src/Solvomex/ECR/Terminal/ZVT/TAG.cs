@@ -1,0 +1,31 @@
+namespace Solvomex.ECR.Terminal.ZVT
+{
+  /// <summary>
+  /// Numeric tag codes for data fields exchanged with the terminal; values must stay exactly as
+  /// listed, since the numbers themselves are sent and compared.
+  /// </summary>
+  internal enum TAG
+  {
+    TEXT_LINES = 7,
+    RECEIPT_END = 9,
+    PRINT_TEXTS = 37, // 0x00000025
+    RECEIPT_TYPE = 7943, // 0x00001EE7
+    CARDHOLDER_AUTHENTICATION = 7952, // 0x00001EF0
+    CARD_TECHNOLOGY = 7954, // 0x00001EF2
+    REFERENCE = 7972, // 0x00001F04
+    TRACE_NUMBER_LONG = 7979, // 0x00001F0B
+    APPLICATION = 96, // 0x00000060
+    APPLICATION_ID = 67, // 0x00000043
+    APPLICATION_PREFFERED_NAME = 68, // 0x00000044
+    TIP_AMOUNT = 7990, // 0x00001F16
+    BONUS_POINTS_CONTAINER = 225, // 0x000000E1
+    BONUS_POINTS_TRANSACTION_TYPE = 193, // 0x000000C1
+    NUMBER_OF_BONUS_POINTS = 194, // 0x000000C2
+    NUMBER_OF_REMAINING_POINTS = 195, // 0x000000C3
+    BONUS_POINTS_EQUIVALENT_AMOUNT = 197, // 0x000000C5
+    CASHBACK_AMOUNT = 7973, // 0x00001F05
+    AGE_CHECK = 8043, // 0x00001F6B
+    AGE_VERIFICATION_RESULT = 8044, // 0x00001F6C
+    CURRENCY = 7969, // 0x00001F01
+  }
+}
