@@ -29,7 +29,13 @@ public enum AgeTags
     /// <summary>
     /// Optional private tag for the reference number of the age verification
     /// </summary>
-    AGE_VERIFICATION_REFERENCE_NUMBER = 0XFA92
+    AGE_VERIFICATION_REFERENCE_NUMBER = 0XFA92,
+    /// <summary>
+    /// Codes sent for an age check; NO_AGE_REQ is zero and so is also the default value of this enum.
+    /// </summary>
+    SIXTEEN = 0x74,
+    EIGHTEEN = 0x76,
+    NO_AGE_REQ = 0x00,
 }
 
 /// <summary>

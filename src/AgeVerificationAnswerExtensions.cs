@@ -6,7 +6,7 @@ public static class AgeVerificationAnswerExtensions
     /// <summary>
     /// Values without a case, including NONE, give an empty description rather than an error.
     /// </summary>
-    public static string GetDescription(AgeVerificationAnswer answer)
+    public static string GetDescription(this AgeVerificationAnswer answer)
     {
         switch (answer)
         {

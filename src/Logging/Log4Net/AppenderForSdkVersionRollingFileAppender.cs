@@ -12,7 +12,7 @@ namespace Logging.Log4Net
         /// </summary>
         protected override void OpenFile(string fileName, bool append)
         {
-            if (append && Layout is PatternLayout && File.Exists(fileName) && new System.IO.FileInfo(fileName).Length > 0)
+            if (append && Layout is PatternLayout && System.IO.File.Exists(fileName) && new System.IO.FileInfo(fileName).Length > 0)
             {
                 PatternLayout layout = (PatternLayout)Layout;
                 var savedHeader = layout.Header;

@@ -632,8 +632,8 @@ namespace Solvomex.ECR.Terminal
                             receipt.AppendLine();
 
                             receipt.Append(amountDescription);
-                            var debitAmount = "EUR" + details.DebitTotal.ToString("0.00").PadLeft(10);
-                            receipt.Append(debitAmount.PadLeft(receiptLineLength - amountDescription.Length));
+                            var debitTotalForCardBrand = "EUR" + details.DebitTotal.ToString("0.00").PadLeft(10);
+                            receipt.Append(debitTotalForCardBrand.PadLeft(receiptLineLength - amountDescription.Length));
                             receipt.AppendLine();
 
                             receipt.Append(WriteDivider('-', receiptLineLength));
@@ -1155,8 +1155,8 @@ namespace Solvomex.ECR.Terminal
                             receipt.AppendLine();
 
                             receipt.Append(amountDescription);
-                            var debitAmount = "EUR" + details.DebitTotal.ToString("0.00").PadLeft(10);
-                            receipt.Append(debitAmount.PadLeft(receiptLineLength - amountDescription.Length));
+                            var debitTotalForCardBrand = "EUR" + details.DebitTotal.ToString("0.00").PadLeft(10);
+                            receipt.Append(debitTotalForCardBrand.PadLeft(receiptLineLength - amountDescription.Length));
                             receipt.AppendLine();
 
                             receipt.Append(WriteDivider('-', receiptLineLength));

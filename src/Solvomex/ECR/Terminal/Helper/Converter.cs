@@ -9,6 +9,15 @@ namespace Solvomex.ECR.Terminal.Helper
     internal static class Converter
     {
         /// <summary>
+        /// Code page 437 of the receipts is served by the code pages provider, registered once
+        /// here before any text is converted.
+        /// </summary>
+        static Converter()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
+        /// <summary>
         /// Two hex digits make one byte, so "0A1F" gives {0x0A, 0x1F}. An odd length throws at the
         /// last pair.
         /// </summary>

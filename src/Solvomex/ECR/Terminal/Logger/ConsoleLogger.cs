@@ -1,4 +1,5 @@
 using System;
+using LoggerAbstraction.Logger;
 
 namespace Solvomex.ECR.Terminal.Logger
 {

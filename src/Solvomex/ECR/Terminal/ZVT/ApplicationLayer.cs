@@ -137,19 +137,19 @@ namespace Solvomex.ECR.Terminal.ZVT
                 // gives exactly 10.30.
                 amount = Convert.ToDouble((Convert.ToDecimal(amount)) + (Convert.ToDecimal(tip)));
                 String tipBCD = Converter.GetBCDAmount(tip);
-                bitmappedData += (String.Format("{0:X4}",(int)BMP.TIP)) + CalcLength(tipBCD) + tipBCD;
+                bitmappedData += (String.Format("{0:X4}",(int)TAG.TIP_AMOUNT)) + CalcLength(tipBCD) + tipBCD;
             }
             if (cashbackAmount > 0.0)
             {
                 amount = Convert.ToDouble((Convert.ToDecimal(amount)) + (Convert.ToDecimal(cashbackAmount)));
                 String cashbackBCD = Converter.GetBCDAmount(cashbackAmount);
-                bitmappedData += (String.Format("{0:X4}", (int)BMP.CASHBACK)) + CalcLength(cashbackBCD) + cashbackBCD;
+                bitmappedData += (String.Format("{0:X4}", (int)TAG.CASHBACK_AMOUNT)) + CalcLength(cashbackBCD) + cashbackBCD;
             }
             if (currentReqAge != 0)
             {
                // The length is fixed at "01", so the age is assumed to be exactly two decimal
                // digits, one byte.
-               bitmappedData += (String.Format("{0:X4}", (int)BMP.CURRENT_REQ_AGE)) + "01" + currentReqAge.ToString();
+               bitmappedData += (String.Format("{0:X4}", (int)TAG.AGE_CHECK)) + "01" + currentReqAge.ToString();
             }
 
             String dataBlock = "" + (BMP.AMOUNT) + Converter.GetBCDAmount(amount);
@@ -159,7 +159,7 @@ namespace Solvomex.ECR.Terminal.ZVT
             if (!String.IsNullOrEmpty(reference))
             {
                 String hexReference = Converter.StringToCP437HexString(reference);
-                bitmappedData += (String.Format("{0:X2}", (int)BMP.REFERENCE_NUMBER)) + CalcLength(hexReference) + hexReference;
+                bitmappedData += (String.Format("{0:X2}", (int)TAG.REFERENCE)) + CalcLength(hexReference) + hexReference;
             }
 
             // The container is only appended when at least one of tip, cashback, age or reference
@@ -242,7 +242,7 @@ namespace Solvomex.ECR.Terminal.ZVT
             if (!String.IsNullOrEmpty(reference))
             {
                 String hexReference = Converter.StringToCP437HexString(reference);
-                String informationContainer = String.Format("{0:X2}", (int)BMP.REFERENCE_NUMBER) + CalcLength(hexReference) + hexReference;
+                String informationContainer = String.Format("{0:X2}", (int)TAG.REFERENCE) + CalcLength(hexReference) + hexReference;
                 dataBlock += "" + (BMP.TLV_CONTAINER) + CalcLength(informationContainer) + informationContainer;
             }
 
@@ -284,7 +284,7 @@ namespace Solvomex.ECR.Terminal.ZVT
                 dataBlock += "" + (BMP.TRACE) + "000000";
                 // CalcLength halves the string length, so traceNumber must already be hex text
                 // with an even number of characters.
-                String informationContainer = String.Format("{0:X2}", (int)BMP.POS_TA_NUMBER) + CalcLength(traceNumber) + traceNumber;
+                String informationContainer = String.Format("{0:X2}", (int)TAG.TRACE_NUMBER_LONG) + CalcLength(traceNumber) + traceNumber;
                 dataBlock += "" + (BMP.TLV_CONTAINER) + CalcLength(informationContainer) + informationContainer;
             }
             String length = CalcLength(dataBlock);
@@ -305,7 +305,7 @@ namespace Solvomex.ECR.Terminal.ZVT
             if (!String.IsNullOrEmpty(traceNumber))
             {
                 dataBlock += "" + (BMP.TRACE) + "000000";
-                String informationContainer = String.Format("{0:X2}", (int)BMP.POS_TA_NUMBER) + CalcLength(traceNumber) + traceNumber;
+                String informationContainer = String.Format("{0:X2}", (int)TAG.TRACE_NUMBER_LONG) + CalcLength(traceNumber) + traceNumber;
                 dataBlock += "" + (BMP.TLV_CONTAINER) + CalcLength(informationContainer) + informationContainer;
             }
             String length = CalcLength(dataBlock);
@@ -408,9 +408,9 @@ namespace Solvomex.ECR.Terminal.ZVT
             dataBlock = SetCurrencyDataBlock(currencyName, dataBlock);
             // The length is taken from the decimal text of the type value, so types 0 to 99 give a
             // length of one byte; the value is then written as two hex digits.
-            String informationData = String.Format("{0:X2}", (int)BMP.VALUE_POINTS) + CalcLength(((int)bonusPointsTransactionType).ToString()) + String.Format("{0:X2}", (int)bonusPointsTransactionType);
+            String informationData = String.Format("{0:X2}", (int)TAG.BONUS_POINTS_TRANSACTION_TYPE) + CalcLength(((int)bonusPointsTransactionType).ToString()) + String.Format("{0:X2}", (int)bonusPointsTransactionType);
 
-            informationContainer += String.Format("{0:X2}", (int)BMP.BONUS_POINTS_DATA) + CalcLength(informationData) + informationData;
+            informationContainer += String.Format("{0:X2}", (int)TAG.BONUS_POINTS_CONTAINER) + CalcLength(informationData) + informationData;
 
             if (!String.IsNullOrEmpty(informationContainer))
             {
@@ -438,14 +438,14 @@ namespace Solvomex.ECR.Terminal.ZVT
                 dataBlock += "" + (BMP.AMOUNT) + Converter.GetBCDAmount(amount);
                 dataBlock = SetCurrencyDataBlock(currencyName, dataBlock);
             }
-            String informationData = String.Format("{0:X2}", (int)BMP.VALUE_POINTS) + CalcLength(((int)BonusPointsTransactionType.SPEND).ToString()) + String.Format("{0:X2}", (int)BonusPointsTransactionType.SPEND);
+            String informationData = String.Format("{0:X2}", (int)TAG.BONUS_POINTS_TRANSACTION_TYPE) + CalcLength(((int)BonusPointsTransactionType.RedeemBonusPoints).ToString()) + String.Format("{0:X2}", (int)BonusPointsTransactionType.RedeemBonusPoints);
             if (points > 0)
             {
                 // Points are padded to 16 decimal digits, giving 8 BCD bytes, e.g. 250 becomes
                 // 0000000000000250.
-                informationData += String.Format("{0:X2}", (int)BMP.BONUS_POINTS) + CalcLength(String.Format("{0:0000000000000000}", points)) + String.Format("{0:0000000000000000}", points);
+                informationData += String.Format("{0:X2}", (int)TAG.NUMBER_OF_BONUS_POINTS) + CalcLength(String.Format("{0:0000000000000000}", points)) + String.Format("{0:0000000000000000}", points);
             }
-            informationContainer += String.Format("{0:X2}", (int)BMP.BONUS_POINTS_DATA) + CalcLength(informationData) + informationData;
+            informationContainer += String.Format("{0:X2}", (int)TAG.BONUS_POINTS_CONTAINER) + CalcLength(informationData) + informationData;
 
             if (!String.IsNullOrEmpty(informationContainer))
             {
@@ -467,14 +467,14 @@ namespace Solvomex.ECR.Terminal.ZVT
             String controlField = "" + (ControlField.ACCOUNT_BALANCE_REQEUST);
 
             String dataBlock = "";
-            String informationData = String.Format("{0:X2}", (int)BMP.VALUE_POINTS) + CalcLength(((int)bonusPointsTransactionType).ToString()) + String.Format("{0:X2}", (int)bonusPointsTransactionType);
+            String informationData = String.Format("{0:X2}", (int)TAG.BONUS_POINTS_TRANSACTION_TYPE) + CalcLength(((int)bonusPointsTransactionType).ToString()) + String.Format("{0:X2}", (int)bonusPointsTransactionType);
             if (points)
             {
                 // Requesting a points balance sends a zero points field as the placeholder for the
                 // reply.
-                informationData += String.Format("{0:X2}", (int)BMP.BONUS_POINTS) + CalcLength(String.Format("{0:0000000000000000}", 0)) + String.Format("{0:0000000000000000}", 0);
+                informationData += String.Format("{0:X2}", (int)TAG.NUMBER_OF_BONUS_POINTS) + CalcLength(String.Format("{0:0000000000000000}", 0)) + String.Format("{0:0000000000000000}", 0);
             }
-            informationContainer += String.Format("{0:X2}", (int)BMP.BONUS_POINTS_DATA) + CalcLength(informationData) + informationData;
+            informationContainer += String.Format("{0:X2}", (int)TAG.BONUS_POINTS_CONTAINER) + CalcLength(informationData) + informationData;
 
             if (!String.IsNullOrEmpty(informationContainer))
             {

@@ -1583,7 +1583,7 @@ namespace Solvomex.ECR.Terminal.ZVT
             }
             else
             { 
-                transportLayer = new TransportLayerSkidataTcpIP(parameter[host], int.Parse(parameter["port"]));
+                transportLayer = new TransportLayerSkidataTcpIP(parameter["host".ToUpper()], int.Parse(parameter["port".ToUpper()]));
             }
             log.Debug("TrasnportLayer instance changed successfully.");
             // IsSkidataKey is changed from the key name to "TRUE", so from here on it holds a flag
