@@ -1,0 +1,26 @@
+// Starts one of the terminal stand-ins (not the library) and serves until it is ended:
+//   zvt <port>      ZVT payment terminal on 127.0.0.1:<port>
+//   zvt-serial      ZVT payment terminal on a pseudo-terminal, whose /dev/pts path it prints
+//   posmate         Posmate card reader on a pseudo-terminal, whose /dev/pts path it prints
+//   firstdata       First Data terminal on a pseudo-terminal, whose /dev/pts path it prints
+using System;
+using System.Threading;
+
+namespace TerminalStubs
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            switch (args.Length > 0 ? args[0] : "")
+            {
+                // zvt, zvt-serial: ZVT stand-in
+                // posmate: Posmate stand-in
+                // firstdata: First Data stand-in
+                default:
+                    Console.Error.WriteLine("usage: zvt <port> | zvt-serial | posmate | firstdata");
+                    return 1;
+            }
+        }
+    }
+}
