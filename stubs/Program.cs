@@ -16,7 +16,32 @@ namespace TerminalStubs
             {
                 // zvt, zvt-serial: ZVT stand-in
                 // posmate: Posmate stand-in
+                case "posmate":
+                    // "posmate swiped" presents a swiped card, otherwise a chip card.
+                    using (PosmateTerminal posmate = new PosmateTerminal())
+                    {
+                        if (args.Length > 1 && args[1] == "swiped")
+                        {
+                            posmate.Card = PosmateTerminal.CardKind.Swiped;
+                        }
+                        Console.WriteLine(posmate.Path);
+                        Console.Out.Flush();
+                        while (Console.In.ReadLine() != null)
+                        {
+                        }
+                    }
+                    return 0;
                 // firstdata: First Data stand-in
+                case "firstdata":
+                    using (FirstDataTerminal firstData = new FirstDataTerminal())
+                    {
+                        Console.WriteLine(firstData.Path);
+                        Console.Out.Flush();
+                        while (Console.In.ReadLine() != null)
+                        {
+                        }
+                    }
+                    return 0;
                 default:
                     Console.Error.WriteLine("usage: zvt <port> | zvt-serial | posmate | firstdata");
                     return 1;

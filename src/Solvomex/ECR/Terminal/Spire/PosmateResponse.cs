@@ -16,7 +16,7 @@ namespace Solvomex.ECR.Terminal.Spire
             // The track is taken from after the first ';' up to one character before the first
             // 0x1F unit separator, which drops the byte just ahead of the separator.
             int start = message.IndexOf(';');
-            int end = message.IndexOf(Converter.HexStringToUnicode("1F"), start);
+            int end = message.IndexOf(Converter.HexStringToUnicode("1F"), start, StringComparison.Ordinal);
 
             _log.DebugFormat("{0}/{1}", start, end);
 

@@ -1,0 +1,60 @@
+using Solvomex.ECR.Terminal.Spire;
+using System;
+using TerminalStubs;
+using Xunit;
+
+namespace Solvomex.ECR.Terminal.Tests
+{
+    public class PosmateTests
+    {
+        [Fact]
+        public void SwipedPurchaseParsesTheCardThenStopsAtTheTargetCheckAndDisposeReleasesThePort()
+        {
+            using (PosmateTerminal terminal = new PosmateTerminal())
+            {
+                terminal.Card = PosmateTerminal.CardKind.Swiped;
+                int before = SerialRun.Handles(terminal.Path);
+                Posmate posmate = new Posmate(terminal.Path);
+
+                Exception e = SerialRun.Failure(() => posmate.Purchase("tx1", "EUR", 12.50, 0, "R1", 1, false));
+
+                // Reaching this message means GetSwipedTransactionData and PosmateResponse parsed
+                // the track data; the amount step is built from the first of them.
+                Assert.Equal("Not allowed on this target!", e.Message);
+                Assert.Contains("5320" + "1250" + (char)0x1C + "0", terminal.Received);
+                Assert.Equal(1250, terminal.LastAmount);
+                Assert.Equal(before + 1, SerialRun.Handles(terminal.Path));
+                posmate.Dispose();
+                Assert.Equal(before, SerialRun.Handles(terminal.Path));
+                posmate.Dispose();
+            }
+        }
+
+        [Fact]
+        public void ChipPurchaseConfirmsTheResultReturnsNullAndClosesThePort()
+        {
+            using (PosmateTerminal terminal = new PosmateTerminal())
+            using (Posmate posmate = new Posmate(terminal.Path))
+            {
+                int before = SerialRun.Handles(terminal.Path);
+
+                Response response = SerialRun.Within(() => posmate.Purchase("tx1", "EUR", 12.50, 0, "R1", 1, false));
+
+                Assert.Null(response);
+                Assert.Equal(new[] { "411132", "4910", "4920", "4930", "52400" }, terminal.Received);
+                Assert.Equal(before, SerialRun.Handles(terminal.Path));
+            }
+        }
+
+        [Fact]
+        public void AbortIsAcknowledged()
+        {
+            using (PosmateTerminal terminal = new PosmateTerminal())
+            using (Posmate posmate = new Posmate(terminal.Path))
+            {
+                Assert.Null(SerialRun.Failure(() => posmate.Abort()));
+                Assert.Equal(new[] { "48111" }, terminal.Received);
+            }
+        }
+    }
+}
