@@ -14,7 +14,23 @@ namespace TerminalStubs
         {
             switch (args.Length > 0 ? args[0] : "")
             {
-                // zvt, zvt-serial: ZVT stand-in
+                case "zvt":
+                case "zvt-serial":
+                    using (ZvtTerminal terminal = new ZvtTerminal())
+                    {
+                        if (args[0] == "zvt")
+                        {
+                            int port = args.Length > 1 ? int.Parse(args[1]) : 0;
+                            Console.WriteLine(terminal.ListenTcp(port));
+                        }
+                        else
+                        {
+                            Console.WriteLine(terminal.OpenSerial());
+                        }
+                        // Serves until Enter or the end of stdin.
+                        Console.ReadLine();
+                    }
+                    return 0;
                 // posmate: Posmate stand-in
                 // firstdata: First Data stand-in
                 default:

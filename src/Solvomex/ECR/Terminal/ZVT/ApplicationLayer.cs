@@ -147,9 +147,9 @@ namespace Solvomex.ECR.Terminal.ZVT
             }
             if (currentReqAge != 0)
             {
-               // The length is fixed at "01", so the age is assumed to be exactly two decimal
-               // digits, one byte.
-               bitmappedData += (String.Format("{0:X4}", (int)TAG.AGE_CHECK)) + "01" + currentReqAge.ToString();
+               // The length is fixed at "01": the age goes as two decimal digits in one byte, so
+               // 9 is sent as 09.
+               bitmappedData += (String.Format("{0:X4}", (int)TAG.AGE_CHECK)) + "01" + currentReqAge.ToString("00");
             }
 
             String dataBlock = "" + (BMP.AMOUNT) + Converter.GetBCDAmount(amount);
