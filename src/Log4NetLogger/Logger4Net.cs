@@ -116,6 +116,10 @@ namespace Log4NetLogger
               
                 var newRepos = LogManager.CreateRepository(appenderId) as Hierarchy;
                 var reposRoot = LogManager.GetRepository(Assembly.GetExecutingAssembly()) as Hierarchy;
+                // Configures the assembly repository from the application config when no default
+                // logger has done so yet.
+                if (!reposRoot.Configured)
+                    XmlConfigurator.Configure(reposRoot);
                 foreach (IAppender appender in reposRoot.GetAppenders())
                 {
                     // Matching is by name suffix, so an appender whose name merely ends with the

@@ -12,6 +12,9 @@ namespace Logging.Log4Net
         /// </summary>
         protected override void OpenFile(string fileName, bool append)
         {
+            // Closing a file still open from an earlier activation puts its buffered header into
+            // the file before its length is checked, so reactivating does not write it twice.
+            CloseFile();
             if (append && Layout is PatternLayout && System.IO.File.Exists(fileName) && new System.IO.FileInfo(fileName).Length > 0)
             {
                 PatternLayout layout = (PatternLayout)Layout;
