@@ -12,29 +12,15 @@
 // approved, then the total).
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
-using System.Text;
 using System.Threading;
 
 namespace TerminalStubs
 {
-    public sealed class FirstDataTerminal : IDisposable
+    public sealed class FirstDataTerminal : SerialStandIn
     {
-        private const byte STX = 0x02;
-        private const byte ETX = 0x03;
         private const byte EOT = 0x04;
         private const byte ENQ = 0x05;
-        private const byte ACK = 0x06;
-        private const byte NAK = 0x15;
         private const char FS = (char)0x1C;
-        private const int O_RDWR = 2;
-        private const int O_NOCTTY = 0x100;
-        private const ulong FIONREAD = 0x541B;
-
-        [DllImport("libc", SetLastError = true)] private static extern int open(string path, int flags);
-        [DllImport("libc", SetLastError = true)] private static extern int close(int fd);
-        [DllImport("libc", SetLastError = true)] private static extern IntPtr write(int fd, byte[] buffer, IntPtr count);
-        [DllImport("libc", SetLastError = true)] private static extern int ioctl(int fd, ulong request, out int count);
 
         /// <summary>
         /// One approved transaction: code (PU, RF, VD) and amount in cents.
@@ -46,13 +32,6 @@ namespace TerminalStubs
             public bool Voided;
         }
 
-        private readonly PseudoTerminal pty = new PseudoTerminal();
-        // A second handle on the library's side of the pseudo-terminal, to see how many bytes the
-        // library has not read yet, and to wake the serving thread when the stand-in is disposed.
-        // Opened before the library opens its port.
-        private readonly int watch;
-        private readonly Thread thread;
-        private volatile bool ended;
         private readonly List<Booking> bookings = new List<Booking>();
         private readonly List<string> requests = new List<string>();
         private int receiptNo;
@@ -70,8 +49,6 @@ namespace TerminalStubs
         /// </summary>
         public long LimitCents { get; set; }
 
-        public string Path { get { return pty.Path; } }
-
         public FirstDataTerminal()
         {
             DeviceId = 1;
@@ -79,10 +56,7 @@ namespace TerminalStubs
             Brand = "VISA";
             Pan = "4761739001010119";
             LimitCents = 10000;
-            watch = open(pty.Path, O_RDWR | O_NOCTTY);
-            thread = new Thread(Serve);
-            thread.IsBackground = true;
-            thread.Start();
+            Start();
         }
 
         /// <summary>
@@ -101,7 +75,7 @@ namespace TerminalStubs
         /// </summary>
         public int SessionsClosed { get { return sessionsClosed; } }
 
-        private void Serve()
+        protected override void Serve()
         {
             while (true)
             {
@@ -119,12 +93,13 @@ namespace TerminalStubs
                 {
                     continue;
                 }
-                string text = ReadFrameRest();
+                bool lrcOk;
+                string text = ReadFrameRest(out lrcOk);
                 if (text == null)
                 {
                     return;
                 }
-                if (text.Length == 0)
+                if (!lrcOk || text.Length == 0)
                 {
                     continue;
                 }
@@ -248,17 +223,8 @@ namespace TerminalStubs
         /// </summary>
         private bool Chunk(string text)
         {
-            byte[] frame = new byte[text.Length + 3];
-            frame[0] = STX;
-            Encoding.ASCII.GetBytes(text, 0, text.Length, frame, 1);
-            frame[text.Length + 1] = ETX;
-            for (int i = 1; i <= text.Length + 1; i++)
-            {
-                frame[text.Length + 2] ^= frame[i];
-            }
             Interlocked.Increment(ref chunksSent);
-            Send(frame);
-            if (Read() != ACK)
+            if (!SendFrame(text))
             {
                 return false;
             }
@@ -272,83 +238,11 @@ namespace TerminalStubs
         /// </summary>
         private void WaitUntilRead()
         {
-            int pending;
-            for (int i = 0; i < 200 && !ended && ioctl(watch, FIONREAD, out pending) == 0 && pending > 0; i++)
+            for (int i = 0; i < 200 && !ended && pty.PendingForLibrary() > 0; i++)
             {
                 Thread.Sleep(10);
             }
             Thread.Sleep(50);
-        }
-
-        /// <summary>
-        /// Reads a frame after its STX and checks the LRC. Null when the pseudo-terminal is closed,
-        /// empty after a wrong LRC (answered with NAK).
-        /// </summary>
-        private string ReadFrameRest()
-        {
-            StringBuilder text = new StringBuilder();
-            byte lrc = 0;
-            int b;
-            while ((b = Read()) != ETX)
-            {
-                if (b < 0)
-                {
-                    return null;
-                }
-                text.Append((char)b);
-                lrc ^= (byte)b;
-            }
-            lrc ^= ETX;
-            b = Read();
-            if (b < 0)
-            {
-                return null;
-            }
-            if (b != lrc)
-            {
-                Send(new byte[] { NAK });
-                return "";
-            }
-            return text.ToString();
-        }
-
-        private int Read()
-        {
-            int b = ended ? -1 : pty.ReadByte();
-            if (b < 0 || ended)
-            {
-                ended = true;
-                return -1;
-            }
-            return b;
-        }
-
-        private void Send(byte[] data)
-        {
-            try
-            {
-                if (!ended)
-                {
-                    pty.Write(data);
-                }
-            }
-            catch (InvalidOperationException)
-            {
-                ended = true;
-            }
-        }
-
-        /// <summary>
-        /// Ends the serving thread before the pseudo-terminal is closed, so that it never touches
-        /// a closed (and maybe reused) file descriptor.
-        /// </summary>
-        public void Dispose()
-        {
-            ended = true;
-            write(watch, new byte[] { 0 }, (IntPtr)1);
-            thread.Join(2000);
-            close(watch);
-            pty.Dispose();
         }
     }
 }

@@ -10,37 +10,17 @@
 // for a swiped card the track data "53<seq><track 2, 40 characters>", the ECR's amount step
 // "53<seq>0<cents><FS>0", a PIN prompt and the track data again, now with the amount.
 // Abort ("48<seq>11") is only acknowledged.
-using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
-using System.Text;
-using System.Threading;
 
 namespace TerminalStubs
 {
-    public sealed class PosmateTerminal : IDisposable
+    public sealed class PosmateTerminal : SerialStandIn
     {
         public enum CardKind { Chip, Swiped }
 
-        private const byte STX = 0x02;
-        private const byte ETX = 0x03;
-        private const byte ACK = 0x06;
-        private const byte NAK = 0x15;
         private const char FS = (char)0x1C;
         private const char US = (char)0x1F;
-        private const int O_RDWR = 2;
-        private const int O_NOCTTY = 0x100;
 
-        [DllImport("libc", SetLastError = true)] private static extern int open(string path, int flags);
-        [DllImport("libc", SetLastError = true)] private static extern int close(int fd);
-        [DllImport("libc", SetLastError = true)] private static extern IntPtr write(int fd, byte[] buffer, IntPtr count);
-
-        private readonly PseudoTerminal pty = new PseudoTerminal();
-        // A handle on the library's side of the pseudo-terminal, opened before the library opens
-        // its port; a byte written to it wakes the serving thread when the stand-in is disposed.
-        private readonly int wake;
-        private readonly Thread thread;
-        private volatile bool ended;
         private readonly List<string> received = new List<string>();
         private int sequence;
 
@@ -61,18 +41,13 @@ namespace TerminalStubs
         /// </summary>
         public long LastAmount { get; private set; }
 
-        public string Path { get { return pty.Path; } }
-
         public PosmateTerminal()
         {
             Card = CardKind.Chip;
             Pan = "4761739001010119";
             Expiry = "2812";
             ServiceCode = "201";
-            wake = open(pty.Path, O_RDWR | O_NOCTTY);
-            thread = new Thread(Serve);
-            thread.IsBackground = true;
-            thread.Start();
+            Start();
         }
 
         /// <summary>
@@ -93,7 +68,7 @@ namespace TerminalStubs
             return track.PadRight(39, '0') + "?";
         }
 
-        private void Serve()
+        protected override void Serve()
         {
             string text;
             while ((text = ReadFrame()) != null)
@@ -119,7 +94,7 @@ namespace TerminalStubs
 
         private void ServeChip()
         {
-            if (!Prompt("A0") || !Prompt("B0") || !Prompt("E0") || !Tell("52" + sequence + "00"))
+            if (!Prompt("A0") || !Prompt("B0") || !Prompt("E0") || !SendFrame("52" + sequence + "00"))
             {
                 return;
             }
@@ -135,7 +110,7 @@ namespace TerminalStubs
                 return;
             }
             string prefix = "53" + sequence;
-            if (!Tell(prefix + Track2()))
+            if (!SendFrame(prefix + Track2()))
             {
                 return;
             }
@@ -159,7 +134,7 @@ namespace TerminalStubs
                 lrc ^= (byte)c;
             }
             char trackLrc = (char)('0' + (lrc & 0x0F));
-            Tell("53" + sequence + "0" + track + trackLrc + US + cents.ToString("000000000000"));
+            SendFrame("53" + sequence + "0" + track + trackLrc + US + cents.ToString("000000000000"));
         }
 
         /// <summary>
@@ -168,30 +143,13 @@ namespace TerminalStubs
         private bool Prompt(string status)
         {
             string prefix = "49" + sequence;
-            if (!Tell(prefix + status))
+            if (!SendFrame(prefix + status))
             {
                 return false;
             }
             string answer = ReadFrame();
             sequence = sequence % 9 + 1;
             return answer == prefix + "0";
-        }
-
-        /// <summary>
-        /// Writes one frame in a single write and waits for the ECR's ACK.
-        /// </summary>
-        private bool Tell(string text)
-        {
-            byte[] frame = new byte[text.Length + 3];
-            frame[0] = STX;
-            Encoding.ASCII.GetBytes(text, 0, text.Length, frame, 1);
-            frame[text.Length + 1] = ETX;
-            for (int i = 1; i <= text.Length + 1; i++)
-            {
-                frame[text.Length + 2] ^= frame[i];
-            }
-            Send(frame);
-            return Read() == ACK;
         }
 
         private string ReadFrame()
@@ -215,77 +173,26 @@ namespace TerminalStubs
                         return null;
                     }
                 }
-                StringBuilder text = new StringBuilder();
-                byte lrc = 0;
-                while ((b = Read()) != ETX)
-                {
-                    if (b < 0)
-                    {
-                        return null;
-                    }
-                    text.Append((char)b);
-                    lrc ^= (byte)b;
-                }
-                lrc ^= ETX;
-                b = Read();
-                if (b < 0)
+                bool lrcOk;
+                string text = ReadFrameRest(out lrcOk);
+                if (text == null)
                 {
                     return null;
                 }
-                if (b != lrc)
+                if (!lrcOk)
                 {
-                    Send(new byte[] { NAK });
                     continue;
                 }
                 lock (received)
                 {
-                    received.Add(text.ToString());
+                    received.Add(text);
                 }
                 if (acknowledge)
                 {
                     Send(new byte[] { ACK });
                 }
-                return text.ToString();
+                return text;
             }
-        }
-
-        private int Read()
-        {
-            int b = ended ? -1 : pty.ReadByte();
-            if (b < 0 || ended)
-            {
-                ended = true;
-                return -1;
-            }
-            return b;
-        }
-
-        private void Send(byte[] data)
-        {
-            try
-            {
-                if (!ended)
-                {
-                    pty.Write(data);
-                }
-            }
-            catch (InvalidOperationException)
-            {
-                ended = true;
-            }
-        }
-
-        /// <summary>
-        /// Ends the serving thread before the pseudo-terminal is closed, so that it never touches
-        /// a closed (and maybe reused) file descriptor.
-        /// </summary>
-        public void Dispose()
-        {
-            ended = true;
-            write(wake, new byte[] { 0 }, (IntPtr)1);
-            thread.Join(2000);
-            close(wake);
-            pty.Dispose();
         }
     }
 }

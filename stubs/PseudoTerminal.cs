@@ -21,6 +21,9 @@ namespace TerminalStubs
         [DllImport("libc")] private static extern void cfmakeraw(byte[] termios);
         [DllImport("libc", SetLastError = true)] private static extern IntPtr read(int fd, byte[] buffer, IntPtr count);
         [DllImport("libc", SetLastError = true)] private static extern IntPtr write(int fd, byte[] buffer, IntPtr count);
+        [DllImport("libc", SetLastError = true)] private static extern int ioctl(int fd, ulong request, out int count);
+
+        private const ulong FIONREAD = 0x541B;
 
         private readonly int master;
         private readonly int slave;
@@ -70,6 +73,23 @@ namespace TerminalStubs
                 }
                 offset += (int)written;
             }
+        }
+
+        /// <summary>
+        /// Bytes written to the library that it has not read yet.
+        /// </summary>
+        public int PendingForLibrary()
+        {
+            int pending;
+            return ioctl(slave, FIONREAD, out pending) == 0 ? pending : 0;
+        }
+
+        /// <summary>
+        /// Writes a byte from the library's side, so that a blocked ReadByte returns.
+        /// </summary>
+        public void Wake()
+        {
+            write(slave, new byte[] { 0 }, (IntPtr)1);
         }
 
         public void Dispose()
