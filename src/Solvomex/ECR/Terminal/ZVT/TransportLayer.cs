@@ -71,7 +71,6 @@ namespace Solvomex.ECR.Terminal.ZVT
                         }
                     }
                 }
-                timer.Dispose();
                 CloseConnection();
             }
             finally
