@@ -97,6 +97,11 @@ namespace TerminalStubs
         public decimal Turnover { get; private set; }
         public decimal VoucherBalance { get; private set; }
         public int Points { get; private set; }
+        /// <summary>
+        /// Set by the caller: a payment then only shows "insert card" (04 FF 0A) and waits, until
+        /// the line is closed or the cash register's next command (an abort, 06 B0) arrives.
+        /// </summary>
+        public bool WaitForCard { get; set; }
 
         public string LastReceiptNo
         {
@@ -234,6 +239,10 @@ namespace TerminalStubs
                 case "06B0":
                     return Messages(Message(0x06, 0x1E, Join(AbortedByCashRegister)));
                 case "0601":
+                    if (WaitForCard)
+                    {
+                        return Messages(Message(0x04, 0xFF, Join(0x0A)));
+                    }
                     return loyalty == "4D53" ? PayFromVoucher(request) : Payment(request);
                 case "0631":
                     if (loyalty == "474C" || loyalty == "4D57")
@@ -384,7 +393,7 @@ namespace TerminalStubs
 
         private byte[] LoyaltyTags()
         {
-            return Join(Tlv(0xC3, Hex(Points.ToString("00000000"))), Tlv(0xC5, Hex(Cents(VoucherBalance))));
+            return Join(Tlv(0xC3, Hex(Cents(Points))), Tlv(0xC5, Hex(Cents(VoucherBalance))));
         }
 
         /// <summary>

@@ -16,13 +16,13 @@ namespace Solvomex.ECR.Terminal.Tests
                 int before = SerialRun.Handles(terminal.Path);
                 Posmate posmate = new Posmate(terminal.Path);
 
-                Exception e = SerialRun.Failure(() => posmate.Purchase("tx1", "EUR", 12.50, 0, "R1", 1, false));
+                Exception e = SerialRun.Failure(() => posmate.Purchase("tx1", "EUR", 0.29, 0, "R1", 1, false));
 
                 // Reaching this message means GetSwipedTransactionData and PosmateResponse parsed
-                // the track data; the amount step is built from the first of them.
+                // the track data; the amount step is built from the first of them, in whole cents.
                 Assert.Equal("Not allowed on this target!", e.Message);
-                Assert.Contains("5320" + "1250" + (char)0x1C + "0", terminal.Received);
-                Assert.Equal(1250, terminal.LastAmount);
+                Assert.Contains("5320" + "29" + (char)0x1C + "0", terminal.Received);
+                Assert.Equal(29, terminal.LastAmount);
                 Assert.Equal(before + 1, SerialRun.Handles(terminal.Path));
                 posmate.Dispose();
                 Assert.Equal(before, SerialRun.Handles(terminal.Path));

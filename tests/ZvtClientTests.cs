@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using Solvomex.ECR.Terminal;
 using Solvomex.ECR.Terminal.ZVT;
 using TerminalStubs;
@@ -219,6 +221,39 @@ public sealed class ZvtClientTests : IDisposable
         Assert.Equal("06B0", terminal.LastRequest.Command);
     }
 
+    /// <summary>
+    /// A purchase still waiting for the card: Abort cuts its line and sends 06 B0, the purchase
+    /// returns an empty response and the client goes on, over TCP/IP and over the serial line.
+    /// </summary>
+    [Fact]
+    public void Abort_EndsAPurchaseWaitingForTheCard()
+    {
+        AbortWaitingPurchase(client, terminal);
+        using (ZvtTerminal serial = new ZvtTerminal())
+        {
+            AbortWaitingPurchase(new ZVTClient(serial.OpenSerial(), 9600, 2, 2000, 5000), serial);
+        }
+    }
+
+    private static void AbortWaitingPurchase(ZVTClient waiting, ZvtTerminal standIn)
+    {
+        standIn.WaitForCard = true;
+        ManualResetEvent insertCard = new ManualResetEvent(false);
+        waiting.TerminalCallback += (sender, e) => insertCard.Set();
+        Task<ZVTResponse> purchase = Task.Run(() => waiting.Purchase(12.34, AgeTags.NO_AGE_REQ));
+        Assert.True(insertCard.WaitOne(5000));
+        // The client acknowledges the status message and then waits for the card.
+        Thread.Sleep(300);
+
+        Response abort = waiting.Abort("tx-14");
+        Assert.True(abort.IsOk);
+        Assert.Equal("6C", abort.ResponseCode);
+        Assert.Equal("06B0", standIn.LastRequest.Command);
+        Assert.True(purchase.Wait(5000));
+        Assert.Equal("", purchase.Result.ResponseCode);
+        Assert.Equal(ZvtTerminal.SoftwareVersion, waiting.Status().SwVersion);
+    }
+
     [Fact]
     public void Loyalty_CollectsPointsAndLoadsPaysAndEnquiresTheVoucher()
     {
@@ -232,6 +267,7 @@ public sealed class ZvtClientTests : IDisposable
         Response tooMuch = client.VoucherPay("tx-12", "EUR", 100.00, "", 1);
         Assert.Equal("71", tooMuch.ResponseCode);
         Assert.Equal("credit not sufficient (chip-card)", tooMuch.ResponseText);
+        Assert.Equal(25, tooMuch.RemainingBonusPoints);
         Assert.Equal(15.00m, terminal.VoucherBalance);
 
         AssertBlanked(client.VoucherBalance("tx-13", "", 1));

@@ -22,8 +22,8 @@ namespace Solvomex.ECR.Terminal.FDI
         {
             log = LogManager.GetLogger(OpenProt.AppenderId);
             int end = Array.IndexOf(chunk, ETX);
-            string message = Encoding.ASCII.GetString(chunk, 0, end < 0 ? chunk.Length : end);
-            string type = message.Length >= 4 ? message.Substring(1, 3) : "";
+            string message = Encoding.ASCII.GetString(chunk, 0, end);
+            string type = message.Substring(1, 3);
 
             if (type == "MES")
             {
@@ -39,14 +39,11 @@ namespace Solvomex.ECR.Terminal.FDI
                 STAN = ReceiptNo;
                 string[] fields = message.Substring(29).Split(FS);
                 ResponseText = fields[0];
-                if (fields.Length >= 6)
-                {
-                    Terminal = fields[1];
-                    Brand = fields[2];
-                    PAN = fields[3];
-                    AuthCode = fields[4];
-                    TransactionDate = DateTime.ParseExact(fields[5], "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
-                }
+                Terminal = fields[1];
+                Brand = fields[2];
+                PAN = fields[3];
+                AuthCode = fields[4];
+                TransactionDate = DateTime.ParseExact(fields[5], "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
             }
             else
             {

@@ -322,7 +322,7 @@ namespace Solvomex.ECR.Terminal.Spire
                     // 0x35 = 53 = GetSwipedTransactionData
                     GetSwipedTransactionData gstd = new GetSwipedTransactionData(answer);
                     // 0x30 = 48 = EncryptionStatus = Straight through processing
-                    string nextStep = string.Format("{0}{1}0{2}{3}0", gstd.MessageIdentifier, gstd.SequenceNumber, Amount * 100d, (char)FS);
+                    string nextStep = string.Format("{0}{1}0{2}{3}0", gstd.MessageIdentifier, gstd.SequenceNumber, Math.Round(Amount * 100d), (char)FS);
                     SendACK(GetMessage(nextStep));
 
                     answer = handleStatusReport();

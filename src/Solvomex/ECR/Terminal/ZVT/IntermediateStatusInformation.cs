@@ -49,7 +49,6 @@ namespace Solvomex.ECR.Terminal.ZVT
 
         public string MessageDE { get; set; }
         public string MessageEN { get; set; }
-        public string AppenderId { get; }
 
         public IntermediateStatusInformation(byte status)
         {
@@ -67,7 +66,6 @@ namespace Solvomex.ECR.Terminal.ZVT
         /// </summary>
         public IntermediateStatusInformation(string appenderId)
         {
-            AppenderId = appenderId;
         }
     }
 }

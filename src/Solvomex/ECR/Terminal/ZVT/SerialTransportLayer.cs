@@ -1,6 +1,7 @@
 using Solvomex.ECR.Terminal.Helper;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.IO.Ports;
 
 namespace Solvomex.ECR.Terminal.ZVT
@@ -160,9 +161,20 @@ namespace Solvomex.ECR.Terminal.ZVT
             throw new ECRCommunicationException("Can't receive message from PT", new Exception("CRC error in " + MAX_BLOCKREPEATS + " blocks"));
         }
 
+        /// <summary>
+        /// A read on a port that is closed, e.g. by Abort under the blocked read, ends with an
+        /// IOException, as it does over TCP/IP.
+        /// </summary>
         private byte ReadByte()
         {
-            return (byte)comm.ReadByte();
+            try
+            {
+                return (byte)comm.ReadByte();
+            }
+            catch (InvalidOperationException e)
+            {
+                throw new IOException(e.Message, e);
+            }
         }
     }
 }

@@ -42,6 +42,8 @@ namespace Solvomex.ECR.Terminal.ZVT
             log = LogManager.GetLogger(appenderId);
             TRANSACTION_ONGOING = true;
             ZVTResponse response = new ZVTResponse(appenderId);
+            // Kept apart from the field, so an Abort's Execute on another thread keeps its own.
+            Timer timer = null;
             try
             {
                 if (!InitConnection())
@@ -78,7 +80,6 @@ namespace Solvomex.ECR.Terminal.ZVT
                 if (timer != null)
                 {
                     timer.Dispose();
-                    timer = null;
                 }
                 if (delayBetweenCommands > 0)
                 {
