@@ -237,6 +237,8 @@ namespace TerminalStubs
                 case "0670":
                     return Messages(Completion());
                 case "06B0":
+                    // Like a terminal, it takes a moment to stop its card reader.
+                    Thread.Sleep(500);
                     return Messages(Message(0x06, 0x1E, Join(AbortedByCashRegister)));
                 case "0601":
                     if (WaitForCard)
