@@ -49,8 +49,15 @@ namespace TerminalStubs
         /// </summary>
         public long LimitCents { get; set; }
 
+        /// <summary>
+        /// Whether a card is presented at a purchase; without one the terminal waits after
+        /// "Insert card" and sends nothing more.
+        /// </summary>
+        public bool CardPresented { get; set; }
+
         public FirstDataTerminal()
         {
+            CardPresented = true;
             DeviceId = 1;
             TerminalId = "52500071";
             Brand = "VISA";
@@ -139,7 +146,7 @@ namespace TerminalStubs
             string refusal = code == "PU" && cents > LimitCents ? "05DECLINED"
                 : code == "VD" && original == null ? "12NO ORIGINAL"
                 : code != "PU" && code != "RF" && code != "VD" ? "12INVALID TRANSACTION" : null;
-            bool shown = code == "PU" ? Status("Insert card") && Status("Enter PIN")
+            bool shown = code == "PU" ? Status("Insert card") && CardPresented && Status("Enter PIN")
                 : Status(code == "RF" ? "Insert card" : "Processing");
             if (!shown)
             {

@@ -21,6 +21,11 @@ namespace TerminalStubs
         public string Path { get { return pty.Path; } }
 
         /// <summary>
+        /// Milliseconds between the bytes of a frame, as on a slow line; 0 writes a frame at once.
+        /// </summary>
+        public int ByteDelay { get; set; }
+
+        /// <summary>
         /// Starts serving; called at the end of the stand-in's constructor.
         /// </summary>
         protected void Start()
@@ -62,7 +67,7 @@ namespace TerminalStubs
         }
 
         /// <summary>
-        /// Writes one frame in a single write and waits for the library's ACK.
+        /// Writes one frame, byte by byte when ByteDelay is set, and waits for the library's ACK.
         /// </summary>
         protected bool SendFrame(string text)
         {
@@ -74,7 +79,18 @@ namespace TerminalStubs
             {
                 frame[text.Length + 2] ^= frame[i];
             }
-            Send(frame);
+            if (ByteDelay == 0)
+            {
+                Send(frame);
+            }
+            else
+            {
+                foreach (byte b in frame)
+                {
+                    Send(new[] { b });
+                    Thread.Sleep(ByteDelay);
+                }
+            }
             return Read() == ACK;
         }
 

@@ -34,6 +34,24 @@ namespace Solvomex.ECR.Terminal.Tests
         }
 
         [Fact]
+        public void PurchaseThatTimesOutWaitingForTheCardClosesTheSession()
+        {
+            using (FirstDataTerminal terminal = new FirstDataTerminal())
+            {
+                terminal.CardPresented = false;
+                int before = SerialRun.Handles(terminal.Path);
+                FirstDataOCP ecr = new FirstDataOCP(terminal.Path, 1);
+
+                // The read times out after solvomex.com.timeout (5 s in App.config).
+                Exception e = SerialRun.Failure(() => ecr.Purchase("tx1", "EUR", 12.50, 0, "4711", 1, false));
+
+                Assert.IsType<TimeoutException>(e);
+                SerialRun.Eventually(() => terminal.SessionsClosed == 1);
+                Assert.Equal(before, SerialRun.Handles(terminal.Path));
+            }
+        }
+
+        [Fact]
         public void PurchaseAboveTheTerminalsLimitIsDeclined()
         {
             using (FirstDataTerminal terminal = new FirstDataTerminal())

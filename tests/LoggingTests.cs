@@ -3,7 +3,9 @@ using System.IO;
 using LoggerAbstraction.Logger;
 using log4net.Layout;
 using Logging.Log4Net;
+using Solvomex.ECR.Terminal.Helper;
 using Solvomex.ECR.Terminal.Logger;
+using Solvomex.ECR.Terminal.ZVT;
 using Xunit;
 
 namespace Solvomex.ECR.Terminal.Tests
@@ -63,6 +65,29 @@ namespace Solvomex.ECR.Terminal.Tests
             // The library activates the configured appender a second time; the header stays single.
             Assert.StartsWith("Terminal log T1", first);
             Assert.Equal(1, Count(first, "Terminal log T1"));
+        }
+
+        [Fact]
+        public void ZvtCardNumberReachesTheLogOnlyMasked()
+        {
+            // Result code 00 and a PAN of this run (LLVAR 08), parsed with T1's DEBUG logger.
+            string pan = "4" + new Random().Next(100000000, 999999999) + "001111";
+            byte[] apdu = Converter.HexStringToByteArray("040F0D270022F0F8" + pan);
+            new ZVTResponse("T1").Parse(apdu);
+
+            string log = Read("T1.log");
+            Assert.Contains("PAN: ************1111", log);
+            Assert.DoesNotContain(pan, log);
+        }
+
+        [Fact]
+        public void CheckCurrentAppendersFindsTheSdkVersionAppender()
+        {
+            Assert.IsType<Log4NetLogger.Logger4Net>(LogManager.GetLogger());
+            Assert.True(((Log4NetLogger.Logger4Net)LogManager.GetLogger("T1")).CheckCurrentAppenders());
+            // A second logger for the same id, and a console logger, which is no log4net logger.
+            Assert.True(new Log4NetLogger.Logger4Net("T1").CheckCurrentAppenders());
+            Assert.False(LogManager.CheckCurrentAppender(new Log4NetLogger.ConsoleLogger()));
         }
 
         private static AppenderForSdkVersionRollingFileAppender OpenAppender(string path)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
+using Solvomex.ECR.Terminal.Helper;
 using Solvomex.ECR.Terminal.Spire;
 using Solvomex.ECR.Terminal.Spire.Response;
 using Solvomex.ECR.Terminal.Tecs;
@@ -88,6 +89,7 @@ namespace Solvomex.ECR.Terminal.Tests
                 0x0E, 0x25, 0x12,                             // expiry
                 0x22, 0xF0, 0xF8, 0x41, 0x11, 0x11, 0xEE, 0xEE, 0xEE, 0x11, 0x11, // PAN, LLVAR 08
                 0x8B, 0xF0, 0xF4, "VISA",                     // card name, LLVAR 04
+                0xAF, 0xF0, 0xF0, 0xF2, 0x01, 0x02,           // EF info, LLLVAR 002
                 0x29, 0x52, 0x50, 0x00, 0x71,                 // TID
                 0x06, container.Length, container);
 
@@ -132,6 +134,14 @@ namespace Solvomex.ECR.Terminal.Tests
             string nl = Environment.NewLine;
             Assert.Equal("HÄNDLERBELEG" + nl + "Unterschrift" + nl, r.MerchantReceipt);
             Assert.False(ZVTResponse.isCodePage437);
+
+            // Two receipts in one container: each gets only its own lines and its own type.
+            ZVTResponse.isCodePage437 = true;
+            byte[] both = B(Tlv(0x25, B(0x1F, 0x07, 1, 2), Tlv(0x07, "KUNDENBELEG"), B(0x09, 0)),
+                Tlv(0x25, Tlv(0x07, "HAENDLERBELEG"), B(0x09, 0)));
+            var two = new ZVTResponse().Parse(Apdu(0x06, 0xD3, 0x06, both.Length, both));
+            Assert.Equal("KUNDENBELEG" + nl, two.CustomerReceipt);
+            Assert.Equal("HAENDLERBELEG" + nl, two.MerchantReceipt);
 
             // Type 3 = administrative: receipts are appended and returned as the merchant receipt.
             ZVTResponse.isCodePage437 = true;
@@ -369,6 +379,29 @@ namespace Solvomex.ECR.Terminal.Tests
             var b = new TecsResponse(bad);
             Assert.Empty(b.EodDetails);
             Assert.Equal(3, b.TotalCountCredit);
+            Assert.Empty(TecsEODHelper.ParseDetailedTecsEODJson(null));
+        }
+
+        [Fact]
+        public void Tecs_RequestTelegramCarriesTheTipOnceAndRefusesBadFields()
+        {
+            var ecr = new TecsECR();
+            ecr.setTerminal(52500071);
+            ecr.setAmount(12.50);
+            ecr.setTip(2.35);
+            ecr.setCurrency("EUR");
+            Assert.Throws<NullReferenceException>(() => ecr.Generate());   // no message type
+
+            ecr.setMsgType(TecsMessageType.PURCHASE_WITH_TIP);
+            string first = ecr.Generate();
+            Assert.Equal(int.Parse(first.Substring(0, 4)), first.Length);
+            Assert.Contains("00000001485EUR52500071", first);
+            Assert.Contains("TIP=235;", first);
+            Assert.Equal(first, ecr.Generate());                            // a retry sends the same
+
+            ecr.setCurrency("EURO");
+            Exception e = Assert.Throws<Exception>(() => ecr.Generate());
+            Assert.Equal("Invalid length for currency field! Must be 3 chars.", e.Message);
         }
 
         [Fact]

@@ -8,7 +8,7 @@ namespace Solvomex.ECR.Terminal.Tests
     public class PosmateTests
     {
         [Fact]
-        public void SwipedPurchaseParsesTheCardThenStopsAtTheTargetCheckAndDisposeReleasesThePort()
+        public void SwipedPurchaseParsesTheCardThenStopsAtTheTargetCheckAndReleasesThePort()
         {
             using (PosmateTerminal terminal = new PosmateTerminal())
             {
@@ -23,8 +23,6 @@ namespace Solvomex.ECR.Terminal.Tests
                 Assert.Equal("Not allowed on this target!", e.Message);
                 Assert.Contains("5320" + "29" + (char)0x1C + "0", terminal.Received);
                 Assert.Equal(29, terminal.LastAmount);
-                Assert.Equal(before + 1, SerialRun.Handles(terminal.Path));
-                posmate.Dispose();
                 Assert.Equal(before, SerialRun.Handles(terminal.Path));
                 posmate.Dispose();
             }
@@ -36,6 +34,8 @@ namespace Solvomex.ECR.Terminal.Tests
             using (PosmateTerminal terminal = new PosmateTerminal())
             using (Posmate posmate = new Posmate(terminal.Path))
             {
+                // The terminal's messages trickle in byte by byte, as over a 9600 baud line.
+                terminal.ByteDelay = 2;
                 int before = SerialRun.Handles(terminal.Path);
 
                 Response response = SerialRun.Within(() => posmate.Purchase("tx1", "EUR", 12.50, 0, "R1", 1, false));
@@ -43,6 +43,11 @@ namespace Solvomex.ECR.Terminal.Tests
                 Assert.Null(response);
                 Assert.Equal(new[] { "411132", "4910", "4920", "4930", "52400" }, terminal.Received);
                 Assert.Equal(before, SerialRun.Handles(terminal.Path));
+
+                // The four requests since the purchase was accepted, not the ACKs, advanced the
+                // sequence number.
+                Assert.Null(SerialRun.Failure(() => posmate.Abort()));
+                Assert.Equal("48511", terminal.Received[5]);
             }
         }
 

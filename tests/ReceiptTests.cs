@@ -171,6 +171,11 @@ namespace Solvomex.ECR.Terminal.Tests
             string m = Sale().GenerateReceipt(ReceiptHeader.SALES, null, "EN", 32);
             Lines(m, "4111111111111111" + S(11) + "12/25");
             Assert.DoesNotContain("Shop", m);
+
+            // A reference wider than the line runs over it.
+            var longReference = Sale();
+            longReference.Reference = "INVOICE-2024-03-05-000042-BRANCH-7";
+            Lines(longReference.GenerateReceipt(ReceiptHeader.CUSTOMER, null, "EN", 32), "Ref: INVOICE-2024-03-05-000042-BRANCH-7");
         }
 
         [Fact]
@@ -392,7 +397,7 @@ namespace Solvomex.ECR.Terminal.Tests
                 "Auth. code:" + S(10) + "A1B2C3",
                 "Ref:" + S(19) + "R-77",
                 "VISA" + S(9) + "A0000000031010",
-                "4111111111111111" + S(6) + "12/25",    // printed as stored on every copy
+                "************1111" + S(6) + "12/25",    // masked on every copy but the merchant's
                 "NO CVM" + S(10) + "Contactless",
                 "ID:" + S(18) + "000123",
                 "NORMAL PURCHASE" + S(5) + "RC 0000",
@@ -402,6 +407,7 @@ namespace Solvomex.ECR.Terminal.Tests
                 S(15) + "EUR    25.00",
                 S(15) + "============",
                 "www.solvomex.exampleECR V" + typeof(Response).Assembly.GetName().Version);
+            Lines(r.GenerateUnattendedReceipt(ReceiptHeader.SALES, "EN"), "4111111111111111" + S(6) + "12/25");
         }
 
         [Fact]
@@ -468,11 +474,11 @@ namespace Solvomex.ECR.Terminal.Tests
             var s = Sale();
             s.Language = "EN";
             s.ClientId = "07";
-            s.PAN = "XXXXXXXXXXXX1111";
+            s.PAN = "4111111111111111";
             Assert.Equal("VISA, A0000000031010" + NL
                 + "NORMAL PURCHASE SIGNATURE" + NL
                 + "SUM: EUR 25.00 (TIP 3.00)" + NL
-                + "52500071-07 05.03.2024 09:08:07 000042 XXXXXXXXXXXX1111 000123 RC:0000", s.ShortCustomerReceipt);
+                + "52500071-07 05.03.2024 09:08:07 000042 ************1111 000123 RC:0000", s.ShortCustomerReceipt);
 
             // Any other transaction falls back to the full customer receipt.
             s.TransactionType = TransactionType.REFUND;

@@ -188,6 +188,11 @@ public sealed class ZvtClientTests : IDisposable
         Assert.Equal("0631", terminal.LastRequest.Command);
         Assert.Equal("RET 12", terminal.LastRequest.Text(0x1F24));
         Assert.Contains("REFUND", refund.CustomerReceipt);
+
+        // No currency means EUR.
+        client.Logon("CHF");
+        Assert.True(client.Refund("tx-2b", null, 2.50, "", 1).IsOk);
+        Assert.Equal("0978", terminal.LastRequest.Currency);
     }
 
     [Fact]
@@ -197,9 +202,12 @@ public sealed class ZvtClientTests : IDisposable
         Assert.True(preAuth.IsOk);
         Assert.Equal(50.00, preAuth.Amount);
 
+        // The capture is sent in its own currency, whatever was set since.
+        client.Logon("CHF");
         Response capture = client.Capture("EUR", 40.00, "tx-4", preAuth.TransactionId, 1);
         Assert.True(capture.IsOk);
         Assert.Equal(40.00, capture.Amount);
+        Assert.Equal("0978", terminal.LastRequest.Currency);
         Assert.Equal(40.00m, terminal.Turnover);
 
         Response again = client.Capture("EUR", 40.00, "tx-5", preAuth.TransactionId, 1);

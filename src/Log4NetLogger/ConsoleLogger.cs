@@ -48,11 +48,8 @@ namespace Log4NetLogger
         public void DebugFormat(string format, params object[] args)
         { Console.WriteLine(GetFormattedDate() + " DEBUG " + string.Format(format, args)); }
 
-        /// <summary>
-        /// The provider is ignored here, so formatting follows the current culture.
-        /// </summary>
         public void DebugFormat(IFormatProvider provider, string format, params object[] args)
-        { Console.WriteLine(GetFormattedDate() + " DEBUG " + string.Format(format, args)); }
+        { Console.WriteLine(GetFormattedDate() + " DEBUG " + string.Format(provider, format, args)); }
 
         public void DebugFormat(string format, object arg0, object arg1)
         { Console.WriteLine(GetFormattedDate() + " DEBUG " + string.Format(format, arg0, arg1)); }
@@ -73,7 +70,7 @@ namespace Log4NetLogger
         { Console.WriteLine(GetFormattedDate() + " ERROR " + string.Format(format, args)); }
 
         public void ErrorFormat(IFormatProvider provider, string format, params object[] args)
-        { Console.WriteLine(GetFormattedDate() + " ERROR " + string.Format(format, args)); }
+        { Console.WriteLine(GetFormattedDate() + " ERROR " + string.Format(provider, format, args)); }
 
         public void ErrorFormat(string format, object arg0, object arg1)
         { Console.WriteLine(GetFormattedDate() + " ERROR " + string.Format(format, arg0, arg1)); }
@@ -94,7 +91,7 @@ namespace Log4NetLogger
         { Console.WriteLine(GetFormattedDate() + " FATAL " + string.Format(format, args)); }
 
         public void FatalFormat(IFormatProvider provider, string format, params object[] args)
-        { Console.WriteLine(GetFormattedDate() + " FATAL " + string.Format(format, args)); }
+        { Console.WriteLine(GetFormattedDate() + " FATAL " + string.Format(provider, format, args)); }
 
         public void FatalFormat(string format, object arg0, object arg1)
         { Console.WriteLine(GetFormattedDate() + " FATAL " + string.Format(format, arg0, arg1)); }
@@ -119,7 +116,7 @@ namespace Log4NetLogger
         { Console.WriteLine(GetFormattedDate() + " INFO  " + string.Format(format, args)); }
 
         public void InfoFormat(IFormatProvider provider, string format, params object[] args)
-        { Console.WriteLine(GetFormattedDate() + " INFO  " + string.Format(format, args)); }
+        { Console.WriteLine(GetFormattedDate() + " INFO  " + string.Format(provider, format, args)); }
 
         public void InfoFormat(string format, object arg0, object arg1)
         { Console.WriteLine(GetFormattedDate() + " INFO  " + string.Format(format, arg0, arg1)); }
@@ -140,7 +137,7 @@ namespace Log4NetLogger
         { Console.WriteLine(GetFormattedDate() + " WARN  " + string.Format(format, args)); }
 
         public void WarnFormat(IFormatProvider provider, string format, params object[] args)
-        { Console.WriteLine(GetFormattedDate() + " WARN  " + string.Format(format, args)); }
+        { Console.WriteLine(GetFormattedDate() + " WARN  " + string.Format(provider, format, args)); }
 
         public void WarnFormat(string format, object arg0, object arg1)
         { Console.WriteLine(GetFormattedDate() + " WARN  " + string.Format(format, arg0, arg1)); }

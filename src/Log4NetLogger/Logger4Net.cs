@@ -142,7 +142,12 @@ namespace Log4NetLogger
                         repositories[appenderId] = newRepos;
                     }
                 }
-                CurrentReposAppenders = reposRoot.GetAppenders().ToString();
+            }
+            // Every instance, also a second one for the same id, lists the appender type names of
+            // the assembly repository, which CheckCurrentAppenders searches.
+            foreach (IAppender appender in LogManager.GetRepository(Assembly.GetExecutingAssembly()).GetAppenders())
+            {
+                CurrentReposAppenders += appender.GetType().Name + ".";
             }
             // Throws only when this call made no repository and none was made earlier.
             if (logger is null && !repositories.ContainsKey(appenderId))

@@ -437,7 +437,7 @@ namespace Solvomex.ECR.Terminal
                         sb.Append(" ");
                         sb.Append(STAN);
                         sb.Append(" ");
-                        sb.Append(PAN);
+                        sb.Append(StringHelper.MaskInput(PAN, 4));
                         sb.Append(" ");
                         sb.Append(TransactionId);
                         sb.Append(" ");
@@ -820,11 +820,12 @@ namespace Solvomex.ECR.Terminal
                     }
 
                     // A reference of up to 10 characters uses the fixed 11-column value slot. A
-                    // longer one is printed at its full length with the label pushed left.
+                    // longer one is printed at its full length with the label pushed left, and one
+                    // wider than the line runs over it.
                     if (Reference.Length > 10)
                     {
                         var reference_txt = I18n.Reference + ": ";
-                        receipt.Append(reference_txt.PadLeft(receiptLineLength - Reference.Length));
+                        receipt.Append(reference_txt.PadLeft(Math.Max(0, receiptLineLength - Reference.Length)));
                         receipt.Append(Reference);
                         receipt.AppendLine();
                     }
@@ -1312,9 +1313,9 @@ namespace Solvomex.ECR.Terminal
                 }
                 if(!String.IsNullOrEmpty(CardNumber))
                 {
-                    // The compact layout prints the card number as stored, on both the merchant
-                    // and the customer copy.
-                    receipt.Append(CardNumber);
+                    // The merchant copy (SALES) shows the full number. Every other header gets
+                    // StringHelper.MaskInput with 4, as on the full layout.
+                    receipt.Append(Header == ReceiptHeader.SALES ? CardNumber : StringHelper.MaskInput(CardNumber, 4));
                     var exp = !String.IsNullOrEmpty(Expiry) ? Expiry : "";
                     receipt.Append(exp.PadLeft(receiptLineLength - CardNumber.Length));
                     receipt.AppendLine();

@@ -292,45 +292,51 @@ namespace Solvomex.ECR.Terminal.FDI
                 t1.Interval = 150000;
                 t1.Elapsed += t1_Elapsed;
                 t1.Start();
-                if (SendACK(Message))
+                try
                 {
-                    log.Info("Transaction in progress...");
-                    //We got ACK, Terminal begins transaction.
-                    //Terminal sends a message, which is not a transaction result.
-                    byte[] chunk = ReceiveUntil(ETX);
-                    // Reads the LRC byte that follows ETX so that it is not taken as the start of
-                    // the next chunk.
-                    comm.ReadByte();
-                    Send(OpenProt.GetAcknowledgeMessage());
-                    Response = new OpenProtResponse(chunk);
-                    string msg = System.Text.Encoding.Default.GetString(chunk);
-
-                    log.Info(Response.ResponseText);
-
-                    // && binds tighter than ||, so MES messages always loop, and RS2 messages loop
-                    // only when the character at index 28 is 'N'. A chunk shorter than 29
-                    // characters that starts with RS2 throws here.
-                    while (msg.Substring(1, 3).Equals("MES") || (msg.Substring(1, 3).Equals("RS2")) && msg.Substring(28, 1).Equals("N"))
+                    if (SendACK(Message))
                     {
-                        chunk = ReceiveUntil(ETX);
+                        log.Info("Transaction in progress...");
+                        //We got ACK, Terminal begins transaction.
+                        //Terminal sends a message, which is not a transaction result.
+                        byte[] chunk = ReceiveUntil(ETX);
+                        // Reads the LRC byte that follows ETX so that it is not taken as the start of
+                        // the next chunk.
                         comm.ReadByte();
                         Send(OpenProt.GetAcknowledgeMessage());
                         Response = new OpenProtResponse(chunk);
-                        msg = System.Text.Encoding.Default.GetString(chunk);
+                        string msg = System.Text.Encoding.Default.GetString(chunk);
 
-                        if (!string.IsNullOrEmpty(Response.ResponseText))
+                        log.Info(Response.ResponseText);
+
+                        // && binds tighter than ||, so MES messages always loop, and RS2 messages loop
+                        // only when the character at index 28 is 'N'. A chunk shorter than 29
+                        // characters that starts with RS2 throws here.
+                        while (msg.Substring(1, 3).Equals("MES") || (msg.Substring(1, 3).Equals("RS2")) && msg.Substring(28, 1).Equals("N"))
                         {
-                            log.Info(Response.ResponseText);
+                            chunk = ReceiveUntil(ETX);
+                            comm.ReadByte();
+                            Send(OpenProt.GetAcknowledgeMessage());
+                            Response = new OpenProtResponse(chunk);
+                            msg = System.Text.Encoding.Default.GetString(chunk);
+
+                            if (!string.IsNullOrEmpty(Response.ResponseText))
+                            {
+                                log.Info(Response.ResponseText);
+                            }
                         }
+                        log.Debug("Got transaction response");
                     }
-                    log.Debug("Got transaction response");
+                    else
+                    {
+                        log.Debug("Message corruption detected.");
+                    }
                 }
-                else
+                finally
                 {
-                    log.Debug("Message corruption detected.");
+                    t1.Stop();
+                    Close();
                 }
-                t1.Stop();
-                Close();
 
                 return Response;
         }
@@ -345,40 +351,46 @@ namespace Solvomex.ECR.Terminal.FDI
             t1.Interval = 150000; // 2,5 minutes
             t1.Elapsed += t1_Elapsed;
             t1.Start();
-            if (SendACK(Message))
+            try
             {
-                log.Info("Transaction in progress...");
-
-                //We got ACK, Terminal begins transaction.
-                //Terminal sends a message, which is not a transaction result.
-                byte[] chunk = ReceiveUntil(ETX);
-                // Reads the LRC byte that follows ETX before acknowledging, as in the status loop
-                // below.
-                comm.ReadByte();
-                Send(OpenProt.GetAcknowledgeMessage());
-                Response = new OpenProtResponse(chunk);
-                //Loop through te status messages, if any, until we get a transaction result.
-
-                while (Response.ResponseCode.Equals("*"))
+                if (SendACK(Message))
                 {
-                    OnTerminalCallback(this, new InfoEventArgs(Response.ResponseText, AppenderId));
-                    log.Debug(Response.ResponseText);
-                    log.Debug("Wait for ETX");
-                    chunk = ReceiveUntil(ETX);
-                    log.Debug("Wait for LRC");
-                    comm.ReadByte();  // last read LRC
-                    log.Debug("Send ACK");
+                    log.Info("Transaction in progress...");
+
+                    //We got ACK, Terminal begins transaction.
+                    //Terminal sends a message, which is not a transaction result.
+                    byte[] chunk = ReceiveUntil(ETX);
+                    // Reads the LRC byte that follows ETX before acknowledging, as in the status loop
+                    // below.
+                    comm.ReadByte();
                     Send(OpenProt.GetAcknowledgeMessage());
                     Response = new OpenProtResponse(chunk);
+                    //Loop through te status messages, if any, until we get a transaction result.
+
+                    while (Response.ResponseCode.Equals("*"))
+                    {
+                        OnTerminalCallback(this, new InfoEventArgs(Response.ResponseText, AppenderId));
+                        log.Debug(Response.ResponseText);
+                        log.Debug("Wait for ETX");
+                        chunk = ReceiveUntil(ETX);
+                        log.Debug("Wait for LRC");
+                        comm.ReadByte();  // last read LRC
+                        log.Debug("Send ACK");
+                        Send(OpenProt.GetAcknowledgeMessage());
+                        Response = new OpenProtResponse(chunk);
+                    }
+                    log.Debug("Got transaction response");
                 }
-                log.Debug("Got transaction response");
+                else
+                {
+                    log.Debug("Message corruption detected.");
+                }
             }
-            else
+            finally
             {
-                log.Debug("Message corruption detected.");
+                t1.Stop();
+                Close();
             }
-            t1.Stop();
-            Close();
 
             return Response;
         }

@@ -10,15 +10,15 @@ namespace Solvomex.ECR.Terminal.Helper
         /// <summary>
         /// Returns one entry per card brand. It returns an empty list when the text does not start
         /// with "{CBD:" or is 13 characters or shorter, and also when any item fails to parse. A
-        /// null argument also ends in an empty list, because the NullReferenceException is thrown
-        /// inside the try block.
+        /// null argument also ends in an empty list, because it is first dereferenced inside the
+        /// try block.
         /// </summary>
         public static List<DetailedEODData> ParseDetailedTecsEODJson(string eodJson)
         {
             var list = new List<DetailedEODData>();
 
             // Remove all Quotes and Spaces at start and end
-            eodJson = eodJson.Replace("\"", "").Trim();
+            eodJson = eodJson?.Replace("\"", "").Trim();
 
             //Example
             //{

@@ -83,10 +83,7 @@ namespace Solvomex.ECR.Terminal.Logger
         /// <param name="args"></param>
         public void DebugFormat(IFormatProvider provider, string format, params object[] args)
         {
-            // The provider argument does not reach string.Format here, so the output uses the
-            // current culture's number and date formatting, the same as the overload without a
-            // provider.
-            Console.WriteLine(GetFormattedDate() + " DEBUG " + string.Format(format, args));
+            Console.WriteLine(GetFormattedDate() + " DEBUG " + string.Format(provider, format, args));
         }
 
         /// <summary>
@@ -174,9 +171,7 @@ namespace Solvomex.ECR.Terminal.Logger
         /// <param name="args"></param>
         public void ErrorFormat(IFormatProvider provider, string format, params object[] args)
         {
-            // The provider is not applied here either, so culture-sensitive values follow the
-            // current culture.
-            Console.WriteLine(GetFormattedDate() + " ERROR " + string.Format(format, args));
+            Console.WriteLine(GetFormattedDate() + " ERROR " + string.Format(provider, format, args));
         }
 
         /// <summary>
@@ -255,8 +250,7 @@ namespace Solvomex.ECR.Terminal.Logger
         /// <param name="args"></param>
         public void FatalFormat(IFormatProvider provider, string format, params object[] args)
         {
-            // Formatting uses the current culture whatever provider is passed in.
-            Console.WriteLine(GetFormattedDate() + " FATAL " + string.Format(format, args));
+            Console.WriteLine(GetFormattedDate() + " FATAL " + string.Format(provider, format, args));
         }
 
         /// <summary>
@@ -336,8 +330,7 @@ namespace Solvomex.ECR.Terminal.Logger
         /// <param name="args"></param>
         public void InfoFormat(IFormatProvider provider, string format, params object[] args)
         {
-            // The provider is not used, so the output matches InfoFormat(format, args).
-            Console.WriteLine(GetFormattedDate() + " INFO  " + string.Format(format, args));
+            Console.WriteLine(GetFormattedDate() + " INFO  " + string.Format(provider, format, args));
         }
 
         /// <summary>
@@ -417,8 +410,7 @@ namespace Solvomex.ECR.Terminal.Logger
         /// <param name="args"></param>
         public void WarnFormat(IFormatProvider provider, string format, params object[] args)
         {
-            // The provider is not used, so formatting follows the current culture.
-            Console.WriteLine(GetFormattedDate() + " WARN  " + string.Format(format, args));
+            Console.WriteLine(GetFormattedDate() + " WARN  " + string.Format(provider, format, args));
         }
 
         /// <summary>

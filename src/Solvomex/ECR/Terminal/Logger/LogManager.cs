@@ -134,9 +134,12 @@ namespace Solvomex.ECR.Terminal.Logger
             }
             catch
             {
-                if(loggerLookup.TryGetValue(appenderId, out var logger))
+                lock (locker)
                 {
-                    logger.Error("Problem encountered with retrieving appender key: " + appenderId + "!");
+                    if(loggerLookup.TryGetValue(appenderId, out var logger))
+                    {
+                        logger.Error("Problem encountered with retrieving appender key: " + appenderId + "!");
+                    }
                 }
             }
             return 0;
@@ -150,7 +153,7 @@ namespace Solvomex.ECR.Terminal.Logger
             if (loggerInstance == null)
                 throw new Exception("Please init Logger first!");
 
-            return loggerInstance is Log4NetLogger.Logger4Net && ((Log4NetLogger.Logger4Net)log).CheckCurrentAppenders();
+            return log is Log4NetLogger.Logger4Net && ((Log4NetLogger.Logger4Net)log).CheckCurrentAppenders();
         }
     }
 }

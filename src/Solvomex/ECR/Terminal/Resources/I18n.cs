@@ -48,10 +48,9 @@ namespace Solvomex.ECR.Terminal.Resources
             }
         }
         /// <summary>
-        /// The logger is fixed on first use of the class, so AppenderId must be set before that to
-        /// take effect.
+        /// The logger is looked up on each use, so the AppenderId set last takes effect.
         /// </summary>
-        private static readonly ILogger _log = LogManager.GetLogger(AppenderId);
+        private static ILogger _log { get { return LogManager.GetLogger(AppenderId); } }
         private static string language = "EN";
         #region terminal specific keywords
 

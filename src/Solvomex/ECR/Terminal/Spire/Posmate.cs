@@ -109,17 +109,17 @@ namespace Solvomex.ECR.Terminal.Spire
             do
             {
                 // ReadByte blocks for up to ReadTimeout (60 s) and throws TimeoutException if
-                // nothing arrives. Later bytes are collected only while they are already buffered.
+                // nothing arrives. A message that starts with STX is read up to its ETX and the
+                // LRC after it; further bytes are collected only while they are already buffered.
                 a = (byte)comm.ReadByte();
                 recvBuf[i] = a;
                 i++;
-            } while (i < recvBuf.Length && comm.BytesToRead > 0);
+            } while (i < recvBuf.Length && (comm.BytesToRead > 0 || (recvBuf[0] == STX && (i < 2 || recvBuf[i - 2] != ETX))));
 
             log.Debug("[RCV - ASC] << " + Encoding.Default.GetString(recvBuf));
             log.Debug("[RCV - HEX] << " + BitConverter.ToString(recvBuf, 0, i));
 
-            // Every message read here is acknowledged at once. That write also advances
-            // SequenceNumber.
+            // Every message read here is acknowledged at once.
             Send(new byte[] { ACK });
 
             return recvBuf;
@@ -178,9 +178,10 @@ namespace Solvomex.ECR.Terminal.Spire
             log.Debug("[SND - ASC] >> " + Encoding.Default.GetString(Message));
             log.Debug("[SND - HEX] >> " + BitConverter.ToString(Message, 0, Message.Length));
             comm.Write(Message, 0, Message.Length);
-            // This runs after every write, including the single ACK byte that Receive sends. The
-            // number therefore rises once per write, not once per request.
-            SequenceNumber++;
+            // The number rises once per request. A single control byte, such as the ACK that
+            // Receive sends, is no request.
+            if (Message.Length > 1)
+                SequenceNumber++;
         }
 
         private byte[] GetMessage(string msg)
@@ -331,6 +332,7 @@ namespace Solvomex.ECR.Terminal.Spire
                     PosmateResponse.AppenderId = AppenderId;
                     posmateResponse = new PosmateResponse(txId, answer);
 
+                    comm.Close();
                     throw new Exception("Not allowed on this target!");
                 }
                 else

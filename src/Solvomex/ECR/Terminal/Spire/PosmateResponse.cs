@@ -7,7 +7,7 @@ namespace Solvomex.ECR.Terminal.Spire
 {
     public class PosmateResponse : Solvomex.ECR.Terminal.Response
     {
-        private static readonly ILogger _log = LogManager.GetLogger(AppenderId);
+        private static ILogger _log { get { return LogManager.GetLogger(AppenderId); } }
 
         public static string AppenderId { get; set; }
 

@@ -142,8 +142,9 @@ namespace Solvomex.ECR.Terminal.Tecs
         {
             TecsResponse response = new TecsResponse(message, appenderId);
 
+            // The amount sent includes the tip.
             if (response.Amount == 0)
-                response.Amount = getAmount();
+                response.Amount = Convert.ToDouble(Convert.ToDecimal(getAmount()) + Convert.ToDecimal(getTip()));
 
             if (response.TipAmount == 0)
                 response.TipAmount = getTip();
@@ -167,7 +168,7 @@ namespace Solvomex.ECR.Terminal.Tecs
 
         /// <summary>
         /// Builds the request telegram field by field in a fixed order and width; any exception is
-        /// swallowed, leaving the telegram partly built or empty and without its length prefix.
+        /// passed on to the caller, so no partly built telegram is returned.
         /// </summary>
         public string Generate()
         {
@@ -175,8 +176,7 @@ namespace Solvomex.ECR.Terminal.Tecs
 
             try
             {
-                // transactionId must parse as a long; with a non-numeric id the catch below
-                // returns an empty telegram.
+                // transactionId must parse as a long; a non-numeric id throws.
                 telegram = telegram + string.Format("{0:00000000000000000000}", (long.Parse(transactionId))); // 20
                 telegram = telegram + msgType.Value; // 4
                 telegram = telegram + string.Format("{0:yyyyMMddHHmmss}", transactionDate); // 14
@@ -239,14 +239,13 @@ namespace Solvomex.ECR.Terminal.Tecs
                 telegram = telegram + (hasTransactionId ? "" : "                                        "); // 40
                 telegram = telegram + "    "; // 4
 
-                // Tip is added to amount through decimal and written back, so the amount field
-                // always includes the tip; calling Generate twice adds the tip twice.
+                // Tip is added to amount through decimal, so the amount field always includes the
+                // tip; the stored amount stays as set, so calling Generate again sends the same sum.
                 decimal sum = Convert.ToDecimal(amount) + Convert.ToDecimal(tip);
-                setAmount(Convert.ToDouble(sum));
 
                 // Amount in minor units: 12.50 becomes 00000001250. Amounts whose double product
                 // is not a whole number are rounded by the format.
-                telegram = telegram + string.Format("{0:00000000000}", getAmount() * 100); // 11
+                telegram = telegram + string.Format("{0:00000000000}", Convert.ToDouble(sum) * 100); // 11
                 // Amount includes tip.
                 if (3 != currency.Length) throw new Exception("Invalid length for currency field! Must be 3 chars.");
 
@@ -268,8 +267,7 @@ namespace Solvomex.ECR.Terminal.Tecs
                 }
                 telegram = telegram + string.Format("{0,-250}", ecrData);
 
-                // language is upper-cased and must not be null, or the catch leaves the telegram
-                // empty.
+                // language is upper-cased and must not be null.
                 telegram = telegram + string.Format("{0,-2}", this.language.ToUpper());
                 telegram = telegram + this.currency;
                 telegram = telegram + "01";
@@ -280,6 +278,7 @@ namespace Solvomex.ECR.Terminal.Tecs
             }
             catch (Exception)
             {
+                throw;
             }
             return telegram;
         }

@@ -222,9 +222,9 @@ namespace Solvomex.ECR.Terminal.ZVT
         public static readonly BMP DATE1 = new BMP(0xAA, "BCD", 3);
 
         /// <summary>
-        /// EF: Gesamtlänge alle EF-Daten
+        /// AF: Gesamtlänge alle EF-Daten
         /// </summary>
-        public static readonly BMP EF_INFO = new BMP(0xEF, "LLLVAR", 0);
+        public static readonly BMP EF_INFO = new BMP(0xAF, "LLLVAR", 0);
 
         /// <summary>
         /// BA: Deaktivierungs-Byte des Terminals

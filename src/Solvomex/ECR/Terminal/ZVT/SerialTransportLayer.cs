@@ -144,7 +144,6 @@ namespace Solvomex.ECR.Terminal.ZVT
                     }
                     crc = CrcXModem.Update_CRC(crc, ETX);
                     int received = ReadByte() | ReadByte() << 8;
-                    log.Debug("[RECV - HEX] << " + Converter.ByteArrayToHex(apdu.ToArray()));
                     if (received == crc)
                     {
                         comm.Write(new byte[] { ACK }, 0, 1);

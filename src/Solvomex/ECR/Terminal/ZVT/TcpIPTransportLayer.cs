@@ -91,7 +91,6 @@ namespace Solvomex.ECR.Terminal.ZVT
                     length = extendedLength[1] << 8 | extendedLength[0];
                 }
                 message.AddRange(ReadBytes(stream, length));
-                log.Debug("[RECV - HEX] << " + Converter.ByteArrayToHex(message.ToArray()));
                 return response.Parse(message.ToArray());
             }
             catch (Exception e)

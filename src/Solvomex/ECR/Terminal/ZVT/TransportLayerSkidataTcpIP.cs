@@ -277,7 +277,8 @@ namespace Solvomex.ECR.Terminal.ZVT
                     // Process response
                     byte[] rmsg = byteList.ToArray();
                     string answer = Converter.ByteArrayToHex(rmsg);
-                    log.Debug("[RECV - HEX] << " + answer);
+                    // Only the header and the length are logged, because the data may hold the card number.
+                    log.Debug("[RECV] << " + answer.Substring(0, 4) + ", " + rmsg.Length + " bytes");
                     response.RetrievedValueFromComm = answer;
                     return response.Parse(rmsg);
                 }

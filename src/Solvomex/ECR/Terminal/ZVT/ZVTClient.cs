@@ -79,7 +79,10 @@ namespace Solvomex.ECR.Terminal.ZVT
                 delayBetweenCommands = int.Parse(ConfigurationManager.AppSettings["solvomex.zvt.delayBetweenCommands"]);
                 // The currency is checked here as well, so an unsupported currency fails the
                 // constructor just as a bad setting does.
-                CheckCurrencyInput(currency);
+                if (!CheckCurrencyInput(currency))
+                {
+                    throw new Exception(errorMsgContact);
+                }
             }
             catch (Exception)
             {
@@ -960,11 +963,9 @@ namespace Solvomex.ECR.Terminal.ZVT
                 }
             }
             log.Info("########## Start capture/book total command " + ControlField.PRE_AUTHORISATION + " ##########");
-            // Here the APDU is built before SetApplicationLayerCurrency runs. A currency passed to
-            // this call is therefore not used in this APDU.
+            SetApplicationLayerCurrency(currency);
             string apdu = ApplicationLayer.GetBookTotalAPDU(amount, originalTxId);
             log.Debug("APDU: " + apdu);
-            SetApplicationLayerCurrency(currency);
             lastTransaction = transportLayer.Execute(apdu, AppenderId);
             lastTransaction.TransactionType = TransactionType.CAPTURE;
             lastTransaction.Language = Language;
@@ -1039,7 +1040,15 @@ namespace Solvomex.ECR.Terminal.ZVT
             string apdu = string.Empty;
             apdu = ApplicationLayer.GetAbortAPDU();
             log.Debug("APDU: " + apdu);
-            lastTransaction = transportLayer.Execute(apdu, AppenderId);
+            try
+            {
+                lastTransaction = transportLayer.Execute(apdu, AppenderId);
+            }
+            catch (Exception)
+            {
+                abortMessage = false;
+                throw;
+            }
             lastTransaction.TransactionType = TransactionType.ABORT;
             lastTransaction.Language = Language;
 
@@ -1066,8 +1075,6 @@ namespace Solvomex.ECR.Terminal.ZVT
             {
                 TransportLayer.TRANSACTION_ONGOING = false;
             }
-            // abortMessage is reset only when no exception occurs above. If Execute throws, the
-            // flag stays true.
             abortMessage = false;
             log.Info("########## End command with RC: " + lastTransaction.ResponseCode + "-" +
                     lastTransaction.ResponseText + " ##########");
@@ -1100,8 +1107,7 @@ namespace Solvomex.ECR.Terminal.ZVT
             {
                 log.Info("Reference is not used due to loyalty operations!");
             }
-            // This uses the instance's currency field, not the Currency parameter.
-            SetApplicationLayerCurrency(currency);
+            SetApplicationLayerCurrency(Currency);
             string apdu = ApplicationLayer.GetLoyaltyLoadAPDU(BonusPointsEquivalentAmount, BonusPointsTransactionType.CreditBonusPoints);
             log.Debug("APDU: " + apdu);
             try
@@ -1167,7 +1173,7 @@ namespace Solvomex.ECR.Terminal.ZVT
             {
                 log.Info("Reference is not used due to loyalty operations!");
             }
-            SetApplicationLayerCurrency(currency);
+            SetApplicationLayerCurrency(Currency);
             // The amount is 0, so only points are spent. VoucherPay passes the amount and 0 points
             // instead.
             string apdu = ApplicationLayer.GetLoyaltySpendAPDU(0, Points);
@@ -1489,7 +1495,7 @@ namespace Solvomex.ECR.Terminal.ZVT
             {
                 currency = CheckCurrencyForShort(currency);
             }
-            if (ApplicationLayer.numericToCurrency.ContainsKey(currency))
+            if (currency != null && ApplicationLayer.numericToCurrency.ContainsKey(currency))
             {
                 currency = ApplicationLayer.numericToCurrency[currency];
             }

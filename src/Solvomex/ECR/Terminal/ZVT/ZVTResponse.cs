@@ -128,7 +128,8 @@ namespace Solvomex.ECR.Terminal.ZVT
         /// <returns>class object of reponse</returns>
         public ZVTResponse Parse(byte[] data)
         {
-            log.Debug("APDU: " + Converter.ByteArrayToHex(data));
+            // Only the header and the length are logged, because the data may hold the card number.
+            log.Debug("APDU: " + string.Format("{0:X2}{1:X2}", data[0], data[1]) + ", " + data.Length + " bytes");
 
             // Assumes at least two bytes; the error branch reads index 3 and so needs four.
             byte CLASS = data[0];
@@ -648,6 +649,10 @@ namespace Solvomex.ECR.Terminal.ZVT
                         MerchantReceipt = Converter.EnocdeReceipt(receipt);
                         log.Debug("set merchant receipt");
                     }
+                    // A further receipt in the same container starts with no lines and no type.
+                    receipt = new List<byte[]>();
+                    customerReceipt = false;
+                    administrativeReceipt = false;
                 }
                 else if (tag == 0x1F07 && values.Length > 0)
                 {

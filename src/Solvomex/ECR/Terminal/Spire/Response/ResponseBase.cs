@@ -7,7 +7,7 @@ namespace Solvomex.ECR.Terminal.Spire.Response
 {
     public class ResponseBase
     {
-        protected static readonly ILogger _log = LogManager.GetLogger(AppenderId);
+        protected static ILogger _log { get { return LogManager.GetLogger(AppenderId); } }
 
         private string m_Message;
         private int m_MessageIdentifier;
