@@ -191,13 +191,13 @@ namespace Solvomex.ECR.Terminal.Spire
             byte[] buffer = new byte[msg.Length + 3];
 
             //// Header
-            buffer[0] = 0x02;
+            buffer[0] = STX;
 
             // Nutzdaten
             Encoding.ASCII.GetBytes(msg, 0, msg.Length, buffer, 1);
 
             // Footer
-            buffer[msg.Length + 1] = 0x03;
+            buffer[msg.Length + 1] = ETX;
 
             // LRC Berechnen
             byte csum = CalcLRC(buffer, msg.Length + 1);
@@ -214,8 +214,6 @@ namespace Solvomex.ECR.Terminal.Spire
         /// <returns>The XOR of the message.</returns>
         private static byte CalcLRC(byte[] buffer, int DataLength)
         {
-            char[] chrBuf = Encoding.ASCII.GetChars(buffer);
-
             int csum = 0;
             // The loop starts at 1 so that STX is skipped, and it runs to DataLength inclusive so
             // that ETX is included. DataLength must be less than buffer.Length.
@@ -283,7 +281,7 @@ namespace Solvomex.ECR.Terminal.Spire
                 byte[] Msg = ReceiveUntil(ETX);
                 // After ETX only the LRC byte remains. Receive reads it and acknowledges the whole
                 // message.
-                byte[] Lrc = Receive();
+                Receive();
                 GetInformation gi = new GetInformation(Encoding.ASCII.GetString(Msg));
                 log.InfoFormat("Communication initialized with Posmate {0} Version {1}.", gi.SerialNumber, gi.VersionNumber);
                 return gi;
@@ -303,8 +301,8 @@ namespace Solvomex.ECR.Terminal.Spire
             PosmateResponse posmateResponse = null;
 
             // The current sequence number goes between "41" and "132".
-            string x = string.Format("41{0}132", SequenceNumber);
-            byte[] msg = GetMessage(x);
+            string request = string.Format("41{0}132", SequenceNumber);
+            byte[] msg = GetMessage(request);
 
             if (SendACK(msg))
             {

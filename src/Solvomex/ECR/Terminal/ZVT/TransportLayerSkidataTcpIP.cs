@@ -91,7 +91,7 @@ namespace Solvomex.ECR.Terminal.ZVT
 
                 // Timer t3 fires 500 ms after timeout3, e.g. 5500 ms with the default 5000, giving
                 // the first reply a margin beyond the configured limit.
-                timer = new Timer(t3_Elapsed, null, timeout3 + 500, -1);
+                timer = new Timer(t3_Elapsed, null, timeout3 + 500, Timeout.Infinite);
 
                 FirstResendCmdOnAsynLayer(apdu, cmd);
 
@@ -108,7 +108,7 @@ namespace Solvomex.ECR.Terminal.ZVT
                 // first reply ends the exchange and the connection is left open.
                 if (!apdu.Substring(0, 4).Equals(ControlField.LOGOFF.ToString()) && !apdu.StartsWith(ControlField.ABORT_MESSAGE.ToString()))
                 {
-                    timer = new Timer(t4_Elapsed, null, timeout4, -1);
+                    timer = new Timer(t4_Elapsed, null, timeout4, Timeout.Infinite);
 
                     // Intermediate status messages keep arriving until the terminal sends a
                     // completion or abort message; each one is answered, and timeout4 restarts per
@@ -116,7 +116,7 @@ namespace Solvomex.ECR.Terminal.ZVT
                     while (!response.IsCompletionMessage && !response.IsAbortMessage)
                     {
                         //Restart Timer:
-                        timer.Change(timeout4, -1);
+                        timer.Change(timeout4, Timeout.Infinite);
 
                         response = ReceiveResponse(response);
                         cmd = GetMessageToSendToPT(apdu, response);
@@ -246,8 +246,7 @@ namespace Solvomex.ECR.Terminal.ZVT
                 try
                 {
                     // Read control field and length field
-                    byte CTRL_FIELD_1 = ReadByte();
-                    byteList.Add(CTRL_FIELD_1);
+                    byteList.Add(ReadByte());
                     byteList.Add(ReadByte());
                     byte lengthFields = ReadByte();
                     byteList.Add(lengthFields);
