@@ -70,7 +70,7 @@ namespace Log4NetLogger
                 // Detaching the parent and moving the logger into the new hierarchy keeps its
                 // events from also reaching the assembly root.
                 logger.Parent = null;
-                logger.Hierarchy = newRepos as Hierarchy;
+                logger.Hierarchy = newRepos;
                 logger.AddAppender(appender);
                 var appenderActivator = appender as log4net.Core.IOptionHandler;
                 // Appenders must be activated before use; this reopens files for appenders taken
@@ -128,7 +128,7 @@ namespace Log4NetLogger
                     {
                         logger = LogManager.GetLogger(newRepos.Name).Logger as Logger;
                         logger.Parent = null;
-                        logger.Hierarchy = newRepos as Hierarchy;
+                        logger.Hierarchy = newRepos;
                         logger.AddAppender(appender);
                         var appenderActivator = appender as log4net.Core.IOptionHandler;
                         if (appenderActivator is object)

@@ -119,9 +119,9 @@ namespace Solvomex.ECR.Terminal.Tecs
                     string last4 = cardNumberParts[0].Substring(cardNumberParts[0].Length - 4);
                     // The last four digits are right-aligned in 16 characters and the padding
                     // becomes X, for example XXXXXXXXXXXX1234.
-                    string cardByteIndex = string.Format("{0,16}", last4);
-                    cardByteIndex = cardByteIndex.Replace(" ", "X");
-                    this.CardNumber = cardByteIndex;
+                    string maskedCardNumber = string.Format("{0,16}", last4);
+                    maskedCardNumber = maskedCardNumber.Replace(" ", "X");
+                    this.CardNumber = maskedCardNumber;
                     log.Debug("Card {" + PAN + "}");
                     try
                     {
