@@ -49,7 +49,7 @@ namespace Solvomex.ECR.Terminal.ZVT
         /// </summary>
         public static void SetCurrencyName(string currency)
         {
-            if (Solvomex.ECR.Terminal.ZVT.ZVTClient.IsNumeric(currency))
+            if (ZVTClient.IsNumeric(currency))
             {
                 currency = CheckRightFormatISOCurrency(currency);
                 currencyName = currency;
@@ -71,7 +71,7 @@ namespace Solvomex.ECR.Terminal.ZVT
         /// </summary>
         public static string GetCurrencyName()
         {
-            if (Solvomex.ECR.Terminal.ZVT.ZVTClient.IsNumeric(currencyName))
+            if (ZVTClient.IsNumeric(currencyName))
             {
                 return currencyName;
             }
@@ -97,7 +97,7 @@ namespace Solvomex.ECR.Terminal.ZVT
             String controlField = "" + (ControlField.REGISTRATION);
             String dataBlock = "";
             dataBlock += PASSWORD;
-            dataBlock += "" + ConfigByte.GetConfigByte();
+            dataBlock += ConfigByte.GetConfigByte();
             GetLog.Info("Config byte: 0x" + ConfigByte.GetConfigByte());
             dataBlock += GetCurrencyName();
             dataBlock += "" + (BMP.TLV_CONTAINER);
@@ -127,7 +127,7 @@ namespace Solvomex.ECR.Terminal.ZVT
         /// The terminal expects the total including tip and cashback in the amount field, so both
         /// are added before the amount is encoded; the separate TLV entries only itemise them.
         /// </summary>
-        internal static String GetAuthorizatonAPDU(double amount, double tip, String reference, double cashbackAmount, int currentReqAge = 0)
+        internal static String GetAuthorizationAPDU(double amount, double tip, String reference, double cashbackAmount, int currentReqAge = 0)
         {
             String bitmappedData = "";
             String controlField = "" + (ControlField.AUTHORIZATION);
@@ -173,19 +173,19 @@ namespace Solvomex.ECR.Terminal.ZVT
             return controlField + length + dataBlock;
         }
 
-        public static string GetAuthorizatonAPDU(double amount, double tip, string reference)
+        public static string GetAuthorizationAPDU(double amount, double tip, string reference)
         {
-            return GetAuthorizatonAPDU(amount, tip,  reference,  0, 0);
+            return GetAuthorizationAPDU(amount, tip,  reference,  0, 0);
         }
 
         public static string GetAuthorizationAPDU(double amount, string reference, double cashback)
         {
-            return GetAuthorizatonAPDU(amount, 0, reference, cashback, 0);
+            return GetAuthorizationAPDU(amount, 0, reference, cashback, 0);
         }
 
         public static string GetAuthorizationAPDU(double amount, string reference, int currentAgeCheck)
         {
-            return GetAuthorizatonAPDU(amount, 0, reference, 0, currentAgeCheck);
+            return GetAuthorizationAPDU(amount, 0, reference, 0, currentAgeCheck);
         }
 
 
@@ -296,7 +296,7 @@ namespace Solvomex.ECR.Terminal.ZVT
 
         #region  Pre-Authorisation Reversal
 
-        internal static String GetPreAutorisationReversalAPDU(double amount, string traceNumber)
+        internal static String GetPreAuthorisationReversalAPDU(double amount, string traceNumber)
         {
             String controlField = "" + (ControlField.PRE_AUTHORISATION_REVERSAL);
             String dataBlock = "" + (BMP.RECEIPT_NO) + "0000";
@@ -464,7 +464,7 @@ namespace Solvomex.ECR.Terminal.ZVT
         {
             String informationContainer = "";
 
-            String controlField = "" + (ControlField.ACCOUNT_BALANCE_REQEUST);
+            String controlField = "" + (ControlField.ACCOUNT_BALANCE_REQUEST);
 
             String dataBlock = "";
             String informationData = String.Format("{0:X2}", (int)TAG.BONUS_POINTS_TRANSACTION_TYPE) + CalcLength(((int)bonusPointsTransactionType).ToString()) + String.Format("{0:X2}", (int)bonusPointsTransactionType);
@@ -531,7 +531,7 @@ namespace Solvomex.ECR.Terminal.ZVT
         {
             if (!String.IsNullOrEmpty(currency))
             {
-                if (Solvomex.ECR.Terminal.ZVT.ZVTClient.IsNumeric(currency))
+                if (ZVTClient.IsNumeric(currency))
                 {
                     dataBlock += "" + (BMP.CC) + CheckRightFormatISOCurrency(currency);
                 }

@@ -8,7 +8,7 @@ namespace Solvomex.ECR.Terminal.ZVT
     CardTopUp = 18252, // 0x0000474C
     CollectBonusPoints = 19781, // 0x00004D45
     RedeemBonusPoints = 19795, // 0x00004D53
-    EnquirePonusPoints = 19797, // 0x00004D55
+    EnquireBonusPoints = 19797, // 0x00004D55
     CreditBonusPoints = 19799, // 0x00004D57
   }
 }

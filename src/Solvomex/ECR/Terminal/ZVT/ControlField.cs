@@ -99,7 +99,7 @@ namespace Solvomex.ECR.Terminal.ZVT
         /// <summary>
         /// 06 03: Kontostandsanfrage
         /// </summary>
-        public static readonly ControlField ACCOUNT_BALANCE_REQEUST = new ControlField(0x06, 0x03);
+        public static readonly ControlField ACCOUNT_BALANCE_REQUEST = new ControlField(0x06, 0x03);
 
         /// <summary>
         /// Protected while the constructor is private, so these bytes are set once, when each

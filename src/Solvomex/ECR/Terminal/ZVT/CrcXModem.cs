@@ -74,14 +74,14 @@ namespace Solvomex.ECR.Terminal.ZVT
         /// returns a copy of the whole list. For example, 0x1234 appends 0x34 then 0x12. The list
         /// passed in is changed in place.
         /// </summary>
-        internal static byte[] getCrc(List<byte> baos, int intBytes)
+        internal static byte[] getCrc(List<byte> bytes, int crc)
         {
-            intBytes = Swab(intBytes);
-            byte p1 = (byte) (intBytes & 0xff);
-            byte p2 = (byte) ((intBytes & 0xff00) >> 8);
-            baos.Add(p2);
-            baos.Add(p1);
-            return baos.ToArray();
+            crc = Swab(crc);
+            byte p1 = (byte) (crc & 0xff);
+            byte p2 = (byte) ((crc & 0xff00) >> 8);
+            bytes.Add(p2);
+            bytes.Add(p1);
+            return bytes.ToArray();
         }
     }
 }

@@ -46,7 +46,7 @@ namespace Solvomex.ECR.Terminal.ZVT
         private TransportLayer transportLayer;
         private bool forceRegistration;
         private int delayBetweenCommands;
-        private bool abortMessage;
+        private bool abortInProgress;
 
 
         /// <summary>
@@ -655,11 +655,11 @@ namespace Solvomex.ECR.Terminal.ZVT
             }
             try
             {
-                string apdu = "";
+                string apdu;
                 ApplicationLayer.AppenderId = AppenderId;
                 if (tip > 0)
                 {
-                    apdu = ApplicationLayer.GetAuthorizatonAPDU(amount, tip, reference, cashbackAmount, 0);
+                    apdu = ApplicationLayer.GetAuthorizationAPDU(amount, tip, reference, cashbackAmount, 0);
                 }
                 else if (cashbackAmount > 0)
                 {
@@ -671,7 +671,7 @@ namespace Solvomex.ECR.Terminal.ZVT
                 }
                 else
                 {
-                    apdu = ApplicationLayer.GetAuthorizatonAPDU(amount, tip, reference);
+                    apdu = ApplicationLayer.GetAuthorizationAPDU(amount, tip, reference);
                 }
                 log.Debug("APDU: " + apdu);
                 lastTransaction = transportLayer.Execute(apdu, AppenderId);
@@ -762,7 +762,7 @@ namespace Solvomex.ECR.Terminal.ZVT
                 {
                     // While Abort is running, an IOException from the interrupted purchase gives
                     // an empty response instead of an exception.
-                    if (abortMessage && e.InnerException != null && e.InnerException.GetType().Name.Equals("IOException"))
+                    if (abortInProgress && e.InnerException != null && e.InnerException.GetType().Name.Equals("IOException"))
                     {
                         return new ZVTResponse("");
                     }
@@ -808,7 +808,7 @@ namespace Solvomex.ECR.Terminal.ZVT
             }
 
             log.Info("########## Start cancel/reversal " + ControlField.REVERSAL + " ##########");
-            string apdu = "";
+            string apdu;
             // An empty currency leaves the currency state as it is. An invalid one returns a
             // failed response without contacting the terminal.
             if (!string.IsNullOrEmpty(currency))
@@ -895,7 +895,7 @@ namespace Solvomex.ECR.Terminal.ZVT
             }
             catch (Exception e)
             {
-                if (abortMessage && e.InnerException != null && e.InnerException.GetType().Name.Equals("IOException"))
+                if (abortInProgress && e.InnerException != null && e.InnerException.GetType().Name.Equals("IOException"))
                 {
                     return new Response();
                 }
@@ -939,7 +939,7 @@ namespace Solvomex.ECR.Terminal.ZVT
             }
             catch (Exception e)
             {
-                if (abortMessage && e.InnerException != null &&
+                if (abortInProgress && e.InnerException != null &&
                     e.InnerException.GetType().Name.Equals("IOException"))
                 {
                     return new Response();
@@ -996,7 +996,7 @@ namespace Solvomex.ECR.Terminal.ZVT
             }
             log.Info("########## Start pre-authorisation reversal total command " + ControlField.PRE_AUTHORISATION_REVERSAL + " ##########");
             SetApplicationLayerCurrency(currency);
-            string apdu = ApplicationLayer.GetPreAutorisationReversalAPDU(amount, originalTxId);
+            string apdu = ApplicationLayer.GetPreAuthorisationReversalAPDU(amount, originalTxId);
             log.Debug("APDU: " + apdu);
             lastTransaction = transportLayer.Execute(apdu, AppenderId);
             lastTransaction.TransactionType = TransactionType.PREAUTH_CANCEL;
@@ -1014,7 +1014,7 @@ namespace Solvomex.ECR.Terminal.ZVT
         }
 
         /// <summary>
-        /// Abort cuts the current connection first and then sends the abort APDU. abortMessage
+        /// Abort cuts the current connection first and then sends the abort APDU. abortInProgress
         /// tells the purchase and other calls still running to turn the resulting IOException into
         /// an empty response.
         /// </summary>
@@ -1027,7 +1027,7 @@ namespace Solvomex.ECR.Terminal.ZVT
                 System.Threading.Thread.Sleep(700);
                 log.Debug("Sleep for 700ms.");
             }
-            abortMessage = true;
+            abortInProgress = true;
             log.Info("########## Start abort command  ##########");
             if (transportLayer is TransportLayerSkidataTcpIP)
             { 
@@ -1037,8 +1037,7 @@ namespace Solvomex.ECR.Terminal.ZVT
             {
                 transportLayer.CloseConnection();
             }
-            string apdu = string.Empty;
-            apdu = ApplicationLayer.GetAbortAPDU();
+            string apdu = ApplicationLayer.GetAbortAPDU();
             log.Debug("APDU: " + apdu);
             try
             {
@@ -1046,7 +1045,7 @@ namespace Solvomex.ECR.Terminal.ZVT
             }
             catch (Exception)
             {
-                abortMessage = false;
+                abortInProgress = false;
                 throw;
             }
             lastTransaction.TransactionType = TransactionType.ABORT;
@@ -1075,7 +1074,7 @@ namespace Solvomex.ECR.Terminal.ZVT
             {
                 TransportLayer.TRANSACTION_ONGOING = false;
             }
-            abortMessage = false;
+            abortInProgress = false;
             log.Info("########## End command with RC: " + lastTransaction.ResponseCode + "-" +
                     lastTransaction.ResponseText + " ##########");
             return lastTransaction;
@@ -1138,7 +1137,7 @@ namespace Solvomex.ECR.Terminal.ZVT
             }
             catch (Exception e)
             {
-                if (abortMessage && e.InnerException != null && e.InnerException.GetType().Name.Equals("IOException"))
+                if (abortInProgress && e.InnerException != null && e.InnerException.GetType().Name.Equals("IOException"))
                 {
                     return new ZVTResponse("");
                 }
@@ -1204,7 +1203,7 @@ namespace Solvomex.ECR.Terminal.ZVT
             }
             catch (Exception e)
             {
-                if (abortMessage && e.InnerException != null && e.InnerException.GetType().Name.Equals("IOException"))
+                if (abortInProgress && e.InnerException != null && e.InnerException.GetType().Name.Equals("IOException"))
                 {
                     return new ZVTResponse("");
                 }
@@ -1238,7 +1237,7 @@ namespace Solvomex.ECR.Terminal.ZVT
             {
                 log.Info("Reference is not used due to loyalty operations!");
             }
-            string apdu = ApplicationLayer.GetLoyaltyBalanceAPDU(BonusPointsTransactionType.EnquirePonusPoints, true);
+            string apdu = ApplicationLayer.GetLoyaltyBalanceAPDU(BonusPointsTransactionType.EnquireBonusPoints, true);
             log.Debug("APDU: " + apdu);
             try
             {
@@ -1260,7 +1259,7 @@ namespace Solvomex.ECR.Terminal.ZVT
             }
             catch (Exception e)
             {
-                if (abortMessage && e.InnerException != null && e.InnerException.GetType().Name.Equals("IOException"))
+                if (abortInProgress && e.InnerException != null && e.InnerException.GetType().Name.Equals("IOException"))
                 {
                     return new ZVTResponse("");
                 }
@@ -1321,7 +1320,7 @@ namespace Solvomex.ECR.Terminal.ZVT
             }
             catch (Exception e)
             {
-                if (abortMessage && e.InnerException != null && e.InnerException.GetType().Name.Equals("IOException"))
+                if (abortInProgress && e.InnerException != null && e.InnerException.GetType().Name.Equals("IOException"))
                 {
                     return new ZVTResponse("");
                 }
@@ -1379,7 +1378,7 @@ namespace Solvomex.ECR.Terminal.ZVT
             }
             catch (Exception e)
             {
-                if (abortMessage && e.InnerException != null && e.InnerException.GetType().Name.Equals("IOException"))
+                if (abortInProgress && e.InnerException != null && e.InnerException.GetType().Name.Equals("IOException"))
                 {
                     return new ZVTResponse("");
                 }
@@ -1413,7 +1412,7 @@ namespace Solvomex.ECR.Terminal.ZVT
             {
                 log.Info("Reference is not used due to loyalty operations!");
             }
-            string apdu = ApplicationLayer.GetLoyaltyBalanceAPDU(BonusPointsTransactionType.EnquirePonusPoints, false);
+            string apdu = ApplicationLayer.GetLoyaltyBalanceAPDU(BonusPointsTransactionType.EnquireBonusPoints, false);
             log.Debug("APDU: " + apdu);
             try
             {
@@ -1435,7 +1434,7 @@ namespace Solvomex.ECR.Terminal.ZVT
             }
             catch (Exception e)
             {
-                if (abortMessage && e.InnerException != null && e.InnerException.GetType().Name.Equals("IOException"))
+                if (abortInProgress && e.InnerException != null && e.InnerException.GetType().Name.Equals("IOException"))
                 {
                     return new ZVTResponse("");
                 }
@@ -1578,12 +1577,10 @@ namespace Solvomex.ECR.Terminal.ZVT
             if (parameter.ContainsKey(timeout3Key.ToUpper()))
             {
                 var portKey = "port".ToUpper();
-                string timeout3String = timeout3Key.ToString();
-                string timeout4String = timeout4Key.ToString();
                 string parsHost = parameter["host".ToUpper()];
                 int parsPort = ParseConfigInt(portKey, 20007, parameter);
-                int parsTimeout3 = ParseConfigInt(timeout3String, 5000, parameter);
-                int parsTimeout4 = ParseConfigInt(timeout4String, 180000, parameter);
+                int parsTimeout3 = ParseConfigInt(timeout3Key, 5000, parameter);
+                int parsTimeout4 = ParseConfigInt(timeout4Key, 180000, parameter);
 
                 transportLayer = new TransportLayerSkidataTcpIP(parsHost, parsPort, parsTimeout3, parsTimeout4, 0, "");
             }
@@ -1603,7 +1600,7 @@ namespace Solvomex.ECR.Terminal.ZVT
         private int ParseConfigInt(string key, int defaultValue, Dictionary<string, string> parameter)
         {
             if (parameter.TryGetValue(key, out var value) &&
-                int.TryParse(value?.ToString(), out int result))
+                int.TryParse(value, out int result))
             {
                 return result;
             }
