@@ -50,7 +50,7 @@ namespace Solvomex.ECR.Terminal
         /// <summary>
         /// Card expiry date
         /// </summary>
-        private String mexpiry = "";
+        private String mExpiry = "";
         /// <summary>
         /// Credit Card-Number
         /// </summary>
@@ -62,7 +62,7 @@ namespace Solvomex.ECR.Terminal
         /// <summary>
         /// Transaction type (e.g. Purchase)
         /// </summary>
-        private TransactionType mTransactionType = Solvomex.ECR.Terminal.TransactionType.UNKNOWN;
+        private TransactionType mTransactionType = TransactionType.UNKNOWN;
         /// <summary>
         /// Acquirer (e.g. Global Payment)
         /// </summary>
@@ -171,8 +171,6 @@ namespace Solvomex.ECR.Terminal
         /// </summary>
         private static string centerString(string inputString, int totalWidth)
         {
-            var result = "";
-
             var leftStr = "";
             // Left padding is half the width minus half the text length, both using integer
             // division. Example: width 27, text of length 5 gives 13 - 2 = 11 spaces, then the
@@ -184,7 +182,7 @@ namespace Solvomex.ECR.Terminal
                 leftStr = leftStr + " ";
 
             }
-            result = leftStr + inputString;
+            var result = leftStr + inputString;
 
             // Pads the right side until the result is exactly totalWidth. For odd remainders the
             // right side gets the extra space.
@@ -275,7 +273,7 @@ namespace Solvomex.ECR.Terminal
         public string PAN { get => mCardNumber; internal set => mCardNumber = value; }
         public string BIN { get => mBIN; internal set => mBIN = value; }
         public string CardToken { get => cardToken; internal set => cardToken = value; }
-        public string Expiry { get => mexpiry; internal set => mexpiry = value; }
+        public string Expiry { get => mExpiry; internal set => mExpiry = value; }
         public string AuthCode { get => mAuthCode; internal set => mAuthCode = value; }
         public DateTime TransactionDate { get => mTransactionDate; internal set => mTransactionDate = value; }
         public string ResponseText { get => mResponseText; internal set => mResponseText = value; }
@@ -378,12 +376,12 @@ namespace Solvomex.ECR.Terminal
         internal String AdministrativeReceipt
         {
             private get {
-                var admminrcpt = "";
+                var allReceipts = "";
                 foreach (String adminRcpt in administrativeReceipts)
                 {
-                    admminrcpt += adminRcpt;
+                    allReceipts += adminRcpt;
                 }
-                return admminrcpt;
+                return allReceipts;
             } set
             {                
                 // Assigning appends to the list and never replaces it, so the getter returns every
@@ -517,8 +515,7 @@ namespace Solvomex.ECR.Terminal
             //Terminal-Informationen
  
             var vu = "";
-            var tid = "";
-            tid = "TID " + TerminalID;
+            var tid = "TID " + TerminalID;
             
             if (!String.IsNullOrEmpty(ClientId)) tid = tid + "-" + ClientId;
 
@@ -599,9 +596,9 @@ namespace Solvomex.ECR.Terminal
                             // The count is padded to the remaining width here and again on the
                             // next line. The second padding changes nothing once the first has
                             // applied.
-                            var creditaountForCardBrand = (details.CreditCount.ToString() ?? "")
+                            var creditCountForCardBrand = (details.CreditCount.ToString() ?? "")
                                 .PadLeft(receiptLineLength - typectr.Length);
-                            receipt.Append(creditaountForCardBrand.PadLeft(receiptLineLength - typectr.Length));
+                            receipt.Append(creditCountForCardBrand.PadLeft(receiptLineLength - typectr.Length));
                             receipt.AppendLine();
 
                             if (details.TipAmount > 0)
@@ -626,9 +623,9 @@ namespace Solvomex.ECR.Terminal
 
                             var typectb = I18n.DebitCount;
                             receipt.Append(typectb);
-                            var debitAmountForCardBrand = (details.DebitCount.ToString() ?? "")
+                            var debitCountForCardBrand = (details.DebitCount.ToString() ?? "")
                                 .PadLeft(receiptLineLength - typectb.Length);
-                            receipt.Append(debitAmountForCardBrand.PadLeft(receiptLineLength - typectb.Length));
+                            receipt.Append(debitCountForCardBrand.PadLeft(receiptLineLength - typectb.Length));
                             receipt.AppendLine();
 
                             receipt.Append(amountDescription);
@@ -1129,8 +1126,8 @@ namespace Solvomex.ECR.Terminal
 
                             var typectr = I18n.CreditCount;
                             receipt.Append(typectr);
-                            var creditaountForCardBrand = (details.CreditCount.ToString() ?? "").PadLeft(receiptLineLength - typectr.Length);
-                            receipt.Append(creditaountForCardBrand.PadLeft(receiptLineLength - typectr.Length));
+                            var creditCountForCardBrand = (details.CreditCount.ToString() ?? "").PadLeft(receiptLineLength - typectr.Length);
+                            receipt.Append(creditCountForCardBrand.PadLeft(receiptLineLength - typectr.Length));
                             receipt.AppendLine();
 
                             if (details.TipAmount > 0)
@@ -1151,8 +1148,8 @@ namespace Solvomex.ECR.Terminal
 
                             var typectb = I18n.DebitCount;
                             receipt.Append(typectb);
-                            var debitAmountForCardBrand = (details.DebitCount.ToString() ?? "").PadLeft(receiptLineLength - typectb.Length);
-                            receipt.Append(debitAmountForCardBrand.PadLeft(receiptLineLength - typectb.Length));
+                            var debitCountForCardBrand = (details.DebitCount.ToString() ?? "").PadLeft(receiptLineLength - typectb.Length);
+                            receipt.Append(debitCountForCardBrand.PadLeft(receiptLineLength - typectb.Length));
                             receipt.AppendLine();
 
                             receipt.Append(amountDescription);
@@ -1287,7 +1284,7 @@ namespace Solvomex.ECR.Terminal
                 {
                     var reference_txt = I18n.Reference + ": ";
                     receipt.Append(reference_txt);
-                    receipt.Append(Reference.ToString().PadLeft(receiptLineLength - reference_txt.Length));
+                    receipt.Append(Reference.PadLeft(receiptLineLength - reference_txt.Length));
                     receipt.AppendLine();
                 }
 
@@ -1382,7 +1379,7 @@ namespace Solvomex.ECR.Terminal
                     receipt.Append(tip.PadLeft(receiptLineLength - tip_txt.Length));
                     receipt.AppendLine();
 
-                    var totalAmount = "EUR" + Amount.ToString("0.00").PadLeft(9); ;
+                    var totalAmount = "EUR" + Amount.ToString("0.00").PadLeft(9);
                     receipt.Append(totalAmount.PadLeft(receiptLineLength));
                     receipt.AppendLine();
                 }

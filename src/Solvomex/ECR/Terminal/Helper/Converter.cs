@@ -38,9 +38,7 @@ namespace Solvomex.ECR.Terminal.Helper
 
                 for (int i = 0; i < hexString.Length; i += 2)
                 {
-                    string hs = string.Empty;
-
-                    hs = hexString.Substring(i, 2);
+                    string hs = hexString.Substring(i, 2);
                     uint decval = Convert.ToUInt32(hs, 16);
                     char character = Convert.ToChar(decval);
                     ascii += character;
@@ -66,8 +64,7 @@ namespace Solvomex.ECR.Terminal.Helper
 
         public static byte[] ByteListToByteArray(List<byte> byteList)
         {
-            byte[] array;
-            array = new byte[byteList.Count];
+            byte[] array = new byte[byteList.Count];
 
             for (var i = 0; i < array.Length; i++)
                 array[i] = byteList[i];
@@ -117,16 +114,16 @@ namespace Solvomex.ECR.Terminal.Helper
         /// When any line holds these bytes in ISO-8859-1, the whole receipt is decoded as
         /// ISO-8859-1 and the shared ZVTResponse flag is cleared. Otherwise code page 437 is used.
         /// </summary>
-        public static string EnocdeReceipt(List<byte[]> values)
+        public static string EncodeReceipt(List<byte[]> values)
         {
             string res = "";
-            var byteCharacter = new byte[] { 0x48, 0xC4, 0x4E, 0x44, 0x4C, 0x45, 0x52, 0x42, 0x45, 0x4C, 0x45, 0x47 };
+            var merchantReceiptKeyword = new byte[] { 0x48, 0xC4, 0x4E, 0x44, 0x4C, 0x45, 0x52, 0x42, 0x45, 0x4C, 0x45, 0x47 };
 
             Encoding encoding = Encoding.GetEncoding(437);
 
             foreach (var value in values)
             {
-                if (Contains(value, byteCharacter))
+                if (Contains(value, merchantReceiptKeyword))
                 {
                     encoding = Encoding.GetEncoding(28591);
                     ZVTResponse.isCodePage437 = false;
@@ -140,7 +137,7 @@ namespace Solvomex.ECR.Terminal.Helper
             return res;
         }
 
-        public static string EnocdeReceipt(List<byte[]> values, bool isCodePage437)
+        public static string EncodeReceipt(List<byte[]> values, bool isCodePage437)
         {
             string res = "";
 

@@ -20,8 +20,8 @@ namespace Solvomex.ECR.Terminal.Helper
                 charactersToShowAtEnd = input.Length;
             }
 
-            string maskedSection = input.Substring(input.Length - charactersToShowAtEnd);
-            return string.Format("{0}{1}", "".PadLeft(input.Length - charactersToShowAtEnd, '*'), maskedSection);
+            string visibleSection = input.Substring(input.Length - charactersToShowAtEnd);
+            return string.Format("{0}{1}", "".PadLeft(input.Length - charactersToShowAtEnd, '*'), visibleSection);
         }
 
         /// <summary>

@@ -476,10 +476,10 @@ namespace Solvomex.ECR.Terminal.ZVT
                 string len = string.Format("{0:X2}{1:X2}{2:X2}", tmpContent[0], tmpContent[1], tmpContent[2]);
                 tmpContent.RemoveRange(0, 3);
                 len = len.Replace("F", "");
-                int swLenth = int.Parse(len);
-                byte[] tmpArray = new byte[swLenth];
+                int swLength = int.Parse(len);
+                byte[] tmpArray = new byte[swLength];
 
-                for (int i = 0; i < swLenth; i++)
+                for (int i = 0; i < swLength; i++)
                 {
                     tmpArray[i] = tmpContent[i];
                 }
@@ -489,7 +489,7 @@ namespace Solvomex.ECR.Terminal.ZVT
                 log.Info("SW-Version: " + swVersion);
                 SwVersion = swVersion;
 
-                tmpContent.RemoveRange(0, swLenth);
+                tmpContent.RemoveRange(0, swLength);
 
                 ParseErrorMessage(tmpContent[0]);
                 tmpContent.RemoveRange(0, 1);
@@ -553,8 +553,7 @@ namespace Solvomex.ECR.Terminal.ZVT
 
                 //Get the tag
                 int runner = 1;
-                int tag = 0;
-                tag = tlvContainer[0];
+                int tag = tlvContainer[0];
 
                 //Multi-Byte Tag eg. 0x1F80
                 if (tlvContainer[0] == 0x1F || tlvContainer[0] == 0xFF)
@@ -624,29 +623,29 @@ namespace Solvomex.ECR.Terminal.ZVT
 
                 // Receipt lines collect until tag 0x09 closes the receipt, because the 0x1F07 type
                 // may arrive after the lines.
-                if (tag == 0x07)
+                if (tag == (int)TAG.TEXT_LINES)
                 {
                     //Converting of receipt is done after parsing the tag 09 - serviceReceipt
                     receipt.Add(values);
                 }
-                else if (tag == 0x09)
+                else if (tag == (int)TAG.RECEIPT_END)
                 {
                     // The receipt type set by 0x1F07 picks the target; without that tag the lines
                     // become the merchant receipt. Only the customer receipt passes the code page
                     // flag.
                     if (customerReceipt)
                     {
-                        CustomerReceipt = Converter.EnocdeReceipt(receipt, isCodePage437);
+                        CustomerReceipt = Converter.EncodeReceipt(receipt, isCodePage437);
                         log.Debug("set customer receipt");
                     }
                     else if (administrativeReceipt)
                     {
-                        AdministrativeReceipt = Converter.EnocdeReceipt(receipt);
+                        AdministrativeReceipt = Converter.EncodeReceipt(receipt);
                         log.Debug("set administrative receipt");
                     }
                     else if (!customerReceipt)
                     {
-                        MerchantReceipt = Converter.EnocdeReceipt(receipt);
+                        MerchantReceipt = Converter.EncodeReceipt(receipt);
                         log.Debug("set merchant receipt");
                     }
                     // A further receipt in the same container starts with no lines and no type.
@@ -654,7 +653,7 @@ namespace Solvomex.ECR.Terminal.ZVT
                     customerReceipt = false;
                     administrativeReceipt = false;
                 }
-                else if (tag == 0x1F07 && values.Length > 0)
+                else if (tag == (int)TAG.RECEIPT_TYPE && values.Length > 0)
                 {
                     if (values[0] == 1)
                     {
@@ -669,12 +668,12 @@ namespace Solvomex.ECR.Terminal.ZVT
                         administrativeReceipt = true;
                     }
                 }
-                else if (tag == 0x1F24)
+                else if (tag == (int)TAG.REFERENCE)
                 {
                     Reference = Converter.HexStringToUnicode(Converter.ByteArrayToHex(values));
                     log.Info("Reference: " + Reference);
                 }
-                else if (tag == 0x1F12 && values.Length > 0)
+                else if (tag == (int)TAG.CARD_TECHNOLOGY && values.Length > 0)
                 {
                     switch (values[0])
                     {
@@ -693,7 +692,7 @@ namespace Solvomex.ECR.Terminal.ZVT
 
                     log.Info("CTLS: " + Contactless);
                 }
-                else if (tag == 0x1F10 && values.Length > 0)
+                else if (tag == (int)TAG.CARDHOLDER_AUTHENTICATION && values.Length > 0)
                 {
                     // Sets the cardholder verification method and whether a signature line is
                     // needed; unknown values leave both unchanged.
@@ -742,44 +741,44 @@ namespace Solvomex.ECR.Terminal.ZVT
                     log.Info("CVM: " + CVM);
                     log.Info("SIGNATURE: " + useSignature);
                 }
-                else if (tag == 0x43)
+                else if (tag == (int)TAG.APPLICATION_ID)
                 {
                     ApplicationIdentifier = Converter.ByteArrayToHex(values);
                     log.Info("APP ID: " + ApplicationIdentifier);
                 }
-                else if (tag == 0x44)
+                else if (tag == (int)TAG.APPLICATION_PREFERRED_NAME)
                 {
                     string prefName = Converter.ByteArrayToCP437(values);
                     log.Info("PREF APP NAME: " + prefName);
                     ApplicationIdentifier = prefName;
                 }
-                else if (tag == 0x1F2B)
+                else if (tag == (int)TAG.TRACE_NUMBER_LONG)
                 {
                     log.Info("Tracenumber long format: " + Converter.ByteArrayToHex(values));
                     TransactionId = Converter.ByteArrayToHex(values);
                 }
-                else if (tag == 0x1F36)
+                else if (tag == (int)TAG.TIP_AMOUNT)
                 {
                     log.Info("Tip amount: " + Converter.ByteArrayToHex(values));
                     TipAmount = Converter.BCDAmountToDouble(Converter.ByteArrayToHex(values));
                 }
-                else if (tag == 0xC3)
+                else if (tag == (int)TAG.NUMBER_OF_REMAINING_POINTS)
                 {
                     log.Info("Remaining bonus points: " + Converter.BCDAmountToDouble(Converter.ByteArrayToHex(values)));
                     // The BCD value is cut to a whole number of points.
                     RemainingBonusPoints = (int)Converter.BCDAmountToDouble(Converter.ByteArrayToHex(values));
                 }
-                else if (tag == 0xC5)
+                else if (tag == (int)TAG.BONUS_POINTS_EQUIVALENT_AMOUNT)
                 {
                     log.Info("Bonus points equivalent amount: " + Converter.BCDAmountToDouble(Converter.ByteArrayToHex(values)));
                     BonusPointsEquivalentAmount = Converter.BCDAmountToDouble(Converter.ByteArrayToHex(values));
                 }
-                else if (tag == 0x1F25)
+                else if (tag == (int)TAG.CASHBACK_AMOUNT)
                 {
                     log.Info("Cashback amount: " + (int)Converter.BCDAmountToDouble(Converter.ByteArrayToHex(values)));
                     CashbackAmount = Converter.BCDAmountToDouble(Converter.ByteArrayToHex(values));
                 }
-                else if (tag == 0x1F6C)
+                else if (tag == (int)TAG.AGE_VERIFICATION_RESULT)
                 {
                     tmpString = Converter.ByteArrayToHex(values);
                     // Parses the hex value once for storage and again for the log text.
