@@ -8,7 +8,7 @@ using TerminalStubs;
 using Xunit;
 
 /// <summary>
-/// Runs the ZVT client's jobs against the ZVT terminal stand-in, over TCP/IP unless a test names
+/// Runs the ZVT client's calls against the ZVT terminal stand-in, over TCP/IP unless a test names
 /// another line. The stand-in reports a terminal id outside the library maker's range, so the
 /// client blanks every approved card payment (vendor check); those tests look at what reached the
 /// terminal, and at the answers that are not blanked (declines, receipts, totals, reversals).
