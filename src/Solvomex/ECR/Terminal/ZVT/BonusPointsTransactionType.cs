@@ -5,10 +5,10 @@ namespace Solvomex.ECR.Terminal.ZVT
   /// </summary>
   internal enum BonusPointsTransactionType
   {
-    CardTopUp = 18252, // 0x0000474C
-    CollectBonusPoints = 19781, // 0x00004D45
-    RedeemBonusPoints = 19795, // 0x00004D53
-    EnquireBonusPoints = 19797, // 0x00004D55
-    CreditBonusPoints = 19799, // 0x00004D57
+    CardTopUp = 18252, // 0x474C
+    CollectBonusPoints = 19781, // 0x4D45
+    RedeemBonusPoints = 19795, // 0x4D53
+    EnquireBonusPoints = 19797, // 0x4D55
+    CreditBonusPoints = 19799, // 0x4D57
   }
 }
